@@ -26,6 +26,7 @@ public class Complemento
     public Pagos? Pagos { get; set; }
 }
 
+[XmlRoot("Pagos", Namespace = CfdiConstantes.NamespacePago20)]
 public class Pagos
 {
     /// <summary>
@@ -45,6 +46,7 @@ public class Pagos
     [XmlElement("Pago")] public List<Pago> ListaPagos { get; set; } = new();
 }
 
+[XmlType("Totales", Namespace = CfdiConstantes.NamespacePago20)]
 public class PagosTotales
 {
     /// <summary>
@@ -106,6 +108,7 @@ public class PagosTotales
     public string MontoTotalPagosXml { get => XmlFmt.Importe(MontoTotalPagos); set => MontoTotalPagos = XmlFmt.ParseDecimal(value); }
 }
 
+[XmlType("Pago", Namespace = CfdiConstantes.NamespacePago20)]
 public class Pago
 {
     /// <summary>
@@ -153,6 +156,7 @@ public class Pago
     [XmlElement("ImpuestosP")] public ImpuestosP? Impuestos { get; set; }
 }
 
+[XmlType("DoctoRelacionado", Namespace = CfdiConstantes.NamespacePago20)]
 public class DoctoRelacionado
 {
     /// <summary>
@@ -196,6 +200,7 @@ public class DoctoRelacionado
     [XmlElement("ImpuestosDR")] public ImpuestosDR? Impuestos { get; set; }
 }
 
+[XmlType("ImpuestosDR", Namespace = CfdiConstantes.NamespacePago20)]
 public class ImpuestosDR
 {
     /// <summary>
@@ -214,6 +219,7 @@ public class ImpuestosDR
     public bool ShouldSerializeTraslados() => Traslados.Count > 0;
 }
 
+[XmlType("TrasladoRetencionDR", Namespace = CfdiConstantes.NamespacePago20)]
 public class TrasladoRetencionDR
 {
     /// <summary>
@@ -244,6 +250,7 @@ public class TrasladoRetencionDR
 /// The payment-level counterpart of ImpuestosDR, with the same wrapper lists and the same
 /// suppression of empty lists, but separate types for retentions and transfers.
 /// </summary>
+[XmlType("ImpuestosP", Namespace = CfdiConstantes.NamespacePago20)]
 public class ImpuestosP
 {
     [XmlArray("RetencionesP"), XmlArrayItem("RetencionP")]
@@ -260,6 +267,7 @@ public class ImpuestosP
 /// <summary>
 /// Unlike TrasladoP, its ImporteP is non-nullable and is always written.
 /// </summary>
+[XmlType("RetencionP", Namespace = CfdiConstantes.NamespacePago20)]
 public class RetencionP
 {
     [XmlAttribute] public string ImpuestoP { get; set; } = "002";
@@ -269,6 +277,7 @@ public class RetencionP
     public string ImportePXml { get => XmlFmt.Importe(ImporteP); set => ImporteP = XmlFmt.ParseDecimal(value); }
 }
 
+[XmlType("TrasladoP", Namespace = CfdiConstantes.NamespacePago20)]
 public class TrasladoP
 {
     /// <summary>

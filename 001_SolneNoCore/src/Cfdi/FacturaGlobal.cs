@@ -133,6 +133,8 @@ public static class FacturaGlobal
             ClaveUnidadActividad,
             DescripcionVenta,
             valorUnitario,
+            Descuento: null,
+            CuentaPredial: null,
             Impuestos: [impuesto],
             NoIdentificacion: folioTicket.Trim());
     }

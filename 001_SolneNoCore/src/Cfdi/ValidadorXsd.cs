@@ -4,6 +4,7 @@
  */
 using System.IO;
 using System.Xml;
+using SolneNo.Core.Sat;
 
 namespace SolneNo.Core.Cfdi;
 

@@ -11,22 +11,6 @@ using System;
 
 namespace SolneNo.Core.Fiscal
 {
-    /// <summary>ISR por régimen fiscal (Anexo 20, ctRegimenFiscal).</summary>
-    public enum MetodoIsr
-    {
-        /// <summary>
-        /// Values come from Metodo; SinIsr and NoSoportado have no engine method of their own in
-        /// this class.
-        /// </summary>
-        ResicoPersonaFisica,
-        PersonaFisicaActividad,
-        PersonaFisicaArrendamiento,
-        PersonaMoralGeneral,
-        ResicoPersonaMoral,
-        SinIsr,
-        NoSoportado
-    }
-
     /// <summary>
     /// Resultado de un pago provisional mensual. Todo en decimal.
     /// </summary>
