@@ -35,11 +35,12 @@ public static class AuthRutas
 
     public static void MapAuth(this WebApplication app)
     {
+        // Las rutas de acceso buscan al usuario en todas las cuentas, traiga o no el cliente una sesión previa.
         var auth = app.MapGroup("/api/auth");
 
         auth.MapPost("/login", async (LoginRequest req, FacturaDbContext db, Sesiones sesiones) =>
         {
-            var u = await db.Usuarios.FirstOrDefaultAsync(x => x.Email == Normaliza(req.Usuario));
+            var u = await db.Usuarios.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.Email == Normaliza(req.Usuario));
             if (u is null || !Verifica(req.Password, u.PasswordHash))
                 return Respuestas.Error("Usuario o contraseña incorrectos.", 401);
             var cuenta = await db.Cuentas.FirstAsync(c => c.Id == u.CuentaId);
@@ -55,7 +56,7 @@ public static class AuthRutas
         {
             var email = Normaliza(req.Email);
             if (req.Password.Length < 8) return Respuestas.Error("La contraseña necesita al menos 8 caracteres.");
-            if (await db.Usuarios.AnyAsync(x => x.Email == email)) return Respuestas.Error("Ya existe un usuario con ese correo.");
+            if (await db.Usuarios.IgnoreQueryFilters().AnyAsync(x => x.Email == email)) return Respuestas.Error("Ya existe un usuario con ese correo.");
             if (await db.Cuentas.AnyAsync(x => x.Nombre == req.NombreCuenta.Trim())) return Respuestas.Error("Ya existe una cuenta con ese nombre.");
             var cuenta = new Cuenta { Nombre = req.NombreCuenta.Trim(), Origen = "Registro" };
             db.Cuentas.Add(cuenta);
@@ -69,7 +70,7 @@ public static class AuthRutas
 
         auth.MapPost("/confirmar", async (CodigoRequest req, FacturaDbContext db) =>
         {
-            var u = await db.Usuarios.FirstOrDefaultAsync(x => x.Email == Normaliza(req.Email));
+            var u = await db.Usuarios.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.Email == Normaliza(req.Email));
             if (u is null || !CodigoValido(u, Confirmar, req.Codigo)) return Respuestas.Error("El código no es correcto o ya venció.");
             u.EmailConfirmado = true;
             u.CodigoHash = u.CodigoProposito = null;
@@ -79,7 +80,7 @@ public static class AuthRutas
 
         auth.MapPost("/reenviar-codigo", async (EmailRequest req, FacturaDbContext db, Correo correo) =>
         {
-            var u = await db.Usuarios.FirstOrDefaultAsync(x => x.Email == Normaliza(req.Email));
+            var u = await db.Usuarios.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.Email == Normaliza(req.Email));
             if (u is null || u.EmailConfirmado) return Respuestas.Error("No hay un registro pendiente de confirmar con ese correo.");
             var codigo = NuevoCodigo(u, Confirmar, correo);
             await db.SaveChangesAsync();
@@ -88,7 +89,7 @@ public static class AuthRutas
 
         auth.MapPost("/recuperar", async (EmailRequest req, FacturaDbContext db, Correo correo) =>
         {
-            var u = await db.Usuarios.FirstOrDefaultAsync(x => x.Email == Normaliza(req.Email));
+            var u = await db.Usuarios.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.Email == Normaliza(req.Email));
             // Un correo desconocido recibe la misma respuesta, sin código, para no revelar usuarios.
             if (u is null || !u.Activo) return Results.Ok(new MensajeResponse("Si el correo está registrado, te llegará un código."));
             var codigo = NuevoCodigo(u, Recuperar, correo);
@@ -98,7 +99,7 @@ public static class AuthRutas
 
         auth.MapPost("/restablecer", async (RestablecerRequest req, FacturaDbContext db) =>
         {
-            var u = await db.Usuarios.FirstOrDefaultAsync(x => x.Email == Normaliza(req.Email));
+            var u = await db.Usuarios.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.Email == Normaliza(req.Email));
             if (u is null || !CodigoValido(u, Recuperar, req.Codigo)) return Respuestas.Error("El código no es correcto o ya venció.");
             if (req.PasswordNueva.Length < 8) return Respuestas.Error("La contraseña necesita al menos 8 caracteres.");
             u.PasswordHash = Hash(req.PasswordNueva);
@@ -110,7 +111,7 @@ public static class AuthRutas
 
         app.MapGroup("/api/auth").ConSesion().MapPost("/cambiar-password", async (CambiarPasswordRequest req, HttpContext ctx, FacturaDbContext db) =>
         {
-            var u = await db.Usuarios.FirstAsync(x => x.Id == ctx.Sesion().UsuarioId);
+            var u = await db.Usuarios.IgnoreQueryFilters().FirstAsync(x => x.Id == ctx.Sesion().UsuarioId);
             if (!Verifica(req.PasswordActual, u.PasswordHash)) return Respuestas.Error("La contraseña actual no es correcta.");
             if (req.PasswordNueva.Length < 8) return Respuestas.Error("La contraseña nueva necesita al menos 8 caracteres.");
             u.PasswordHash = Hash(req.PasswordNueva);

@@ -18,7 +18,7 @@ public sealed class AuthTests(ServidorApi servidor)
         await servidor.EntrarAdmin();
         Assert.True(Api.EsAdmin && Api.EsCasa && Api.Autenticado);
 
-        var (reg, error) = await Api.RegistrarAsync(new RegistroRequest("Cuenta Sin Confirmar", "Ana", "ana@prueba.mx", "Secreta.123"));
+        var (_, error) = await Api.RegistrarAsync(new RegistroRequest("Cuenta Sin Confirmar", "Ana", "ana@prueba.mx", "Secreta.123"));
         Assert.Null(error);
         Assert.NotNull(await Api.LoginAsync("ana@prueba.mx", "Secreta.123"));
         Assert.True(Api.LoginSinConfirmar);
