@@ -7,6 +7,7 @@
  */
 using System.Text;
 using Microsoft.EntityFrameworkCore;
+using SolneNo.Api.Rutas;
 using SolneNo.Core.Cfdi;
 using SolneNo.Core.Timbrado;
 using SolneNo.Data;
@@ -190,15 +191,9 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
     /// </summary>
     public async Task<List<string>> TimbrarAsync(FacturaEmitida factura, CancellationToken ct = default)
     {
-        var activo = (await db.ConfiguracionesTimbrado.OrderBy(c => c.Id).FirstOrDefaultAsync(ct))?.ProveedorActivo;
         ResultadoTimbrado r;
-        if (!string.IsNullOrEmpty(activo) && activo != PacSimulado.Nombre)
-            r = new(false, null, null, [$"el proveedor {activo} no está disponible aquí (solo {PacSimulado.Nombre})"]);
-        else
-        {
-            try { r = await pac.TimbrarAsync(factura.Xml, ct); }
-            catch (Exception ex) { r = new(false, null, null, [ex.Message]); }
-        }
+        try { r = await pac.TimbrarAsync(factura.Xml, ct); }
+        catch (Exception ex) { r = new(false, null, null, [ex.Message]); }
         if (!r.Exitoso || r.XmlTimbrado is null || TimbreFiscalDigital.Leer(r.XmlTimbrado) is not { } tfd)
             return [$"El PAC no timbró {Etiqueta(factura)}; quedó sellada, reintenta el timbrado: {string.Join("; ", r.Errores)}"];
 
@@ -206,7 +201,7 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
         factura.Uuid = tfd.Uuid;
         factura.Estado = EstadoFactura.Timbrada;
         factura.TimbradoSimulado = pac.SinValidezFiscal;
-        db.MovimientosTimbres.Add(new MovimientoTimbres { Tipo = "Consumo", Cantidad = 1, Nota = $"{Etiqueta(factura)} {tfd.Uuid}" });
+        db.MovimientosTimbres.Add(new MovimientoTimbres { Tipo = EmisoresRutas.Consumo, Cantidad = 1, Nota = $"{Etiqueta(factura)} {tfd.Uuid}" });
         await db.SaveChangesAsync(ct);
         return [];
     }

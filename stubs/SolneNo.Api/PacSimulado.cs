@@ -18,10 +18,9 @@ using SolneNo.Desktop.Servicios;
 
 namespace SolneNo.Api;
 
+/// <summary>El proveedor "Simulado" de la configuración de timbrado (EmisoresRutas.ProveedorSimulado).</summary>
 public sealed class PacSimulado(IServiceScopeFactory scopes) : ITimbradoProvider, IDisposable
 {
-    /// <summary>Nombre del proveedor en la configuración de timbrado.</summary>
-    public const string Nombre = "Simulado";
     public const string RfcProvCertif = "SPS100101SM1";
     public const string NoCertificadoSat = "00001000000000000001";
 
