@@ -155,7 +155,12 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
 
             var sellado = SelladorCfdi.Sellar(comprobante, csd);
             var errores = ValidadorXsd.Validar(sellado.Xml).ToList();
-            if (errores.Count > 0) return new(null, errores, []);
+            if (errores.Count > 0)
+            {
+                // Nada se guarda: el folio tomado tampoco.
+                db.Entry(consecutivo).State = EntityState.Detached;
+                return new(null, errores, []);
+            }
 
             if (factura.Id == Guid.Empty) factura.Id = Guid.NewGuid();
             factura.Tipo = comprobante.TipoDeComprobante;
