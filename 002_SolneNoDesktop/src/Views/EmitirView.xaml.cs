@@ -214,9 +214,9 @@ public partial class EmitirView : UserControl
             EmpresaCombo.SelectedIndex = empresas.Count > 0 ? 0 : -1;
 
             // Each small catalogue is requested with up to 300 entries in a single call.
-            _regimenes = await api.BuscarCatalogoAsync("regimenes", limite: 300);
-            _usos = await api.BuscarCatalogoAsync("usos", limite: 300);
-            _formasPago = await api.BuscarCatalogoAsync("formaspago", limite: 300);
+            _regimenes = await api.BuscarCatalogoAsync("regimenes", top: 300);
+            _usos = await api.BuscarCatalogoAsync("usos", top: 300);
+            _formasPago = await api.BuscarCatalogoAsync("formaspago", top: 300);
 
             RegimenCombo.ItemsSource = _regimenes;
             // Defaults for a new invoice are régimen 601, uso G03 and forma de pago 03; if a key
@@ -227,7 +227,7 @@ public partial class EmitirView : UserControl
             FormaPagoCombo.ItemsSource = _formasPago;
             FormaPagoCombo.SelectedItem = _formasPago.FirstOrDefault(x => x.Clave == "03");
 
-            var monedas = await api.BuscarCatalogoAsync("monedas", limite: 300);
+            var monedas = await api.BuscarCatalogoAsync("monedas", top: 300);
             // XXX is removed, and the rest are ordered MXN, USD, EUR first, then by key: CAD, EUR,
             // MXN, USD becomes MXN, USD, EUR, CAD.
             _monedas = monedas.Where(x => x.Clave != "XXX")
@@ -572,6 +572,14 @@ public partial class EmitirView : UserControl
     private void OnQuitarSustitucion(object sender, RoutedEventArgs e)
     {
         QuitarSustitucion();
+    }
+
+    /// <summary>Deshace lo que CargarBorrador fija para sustituir: el próximo timbrado es normal.</summary>
+    private void QuitarSustitucion()
+    {
+        _sustituyeA = null;
+        SustitucionText.Text = "";
+        SustitucionBanner.Visibility = Visibility.Collapsed;
     }
 
     /// <summary>Datos comunes del CFDI con receptor extranjero. Devuelve null si falta algo.</summary>

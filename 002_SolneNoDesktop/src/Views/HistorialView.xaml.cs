@@ -173,7 +173,7 @@ public partial class HistorialView : UserControl
         // new collection status.
         await RefrescarAsync();
         if (error is not null)
-            AvisoDialog.Mostrar(Window.GetWindow(this), $"No se pudo marcar cobrada {f.SerieFolio}", error);
+            AvisoDialog.Mostrar(Window.GetWindow(this), $"No se pudo marcar cobrada {f.SerieFolio}", error, true);
         else
             AvisoDialog.Mostrar(Window.GetWindow(this), $"{f.SerieFolio} cobrada", ok!.EstadoCobranza, false);
     }
@@ -191,12 +191,12 @@ public partial class HistorialView : UserControl
         MensajeText.Text = "";
         var ventana = Window.GetWindow(this);
         if (error is not null)
-            AvisoDialog.Mostrar(ventana, $"No se pudo timbrar {f.SerieFolio}", error);
+            AvisoDialog.Mostrar(ventana, $"No se pudo timbrar {f.SerieFolio}", error, true);
         else if (ok?.Factura?.Uuid is { } uuid)
             AvisoDialog.Mostrar(ventana, $"Factura {f.SerieFolio} timbrada", $"UUID: {uuid}", false);
         else
             AvisoDialog.Mostrar(ventana, $"{f.SerieFolio} no quedó timbrada",
-                string.Join("\n", ok?.Advertencias ?? ["El PAC no devolvió el timbre."]));
+                string.Join("\n", ok?.Advertencias ?? ["El PAC no devolvió el timbre."]), true);
     }
 
     /// <summary>Consulta en vivo el estatus del CFDI en el SAT: vigente / cancelado + si admite cancelacion.</summary>
@@ -209,12 +209,12 @@ public partial class HistorialView : UserControl
         await RefrescarAsync();                      // el estatus SAT queda guardado en la grilla
         MensajeText.Text = "";
         if (error is not null)
-            AvisoDialog.Mostrar(Window.GetWindow(this), $"Estatus SAT de {f.SerieFolio}", error);
+            AvisoDialog.Mostrar(Window.GetWindow(this), $"Estatus SAT de {f.SerieFolio}", error, true);
         else
             AvisoDialog.Mostrar(Window.GetWindow(this), $"Estatus SAT de {f.SerieFolio}",
                 $"Estado: {r!.Estado}" +
                 (r.EstatusCancelacion is { Length: > 0 } c ? $"\nCancelación: {c}" : "") +
-                (r.EsCancelable is { Length: > 0 } ec ? $"\n{ec}" : ""));
+                (r.EsCancelable is { Length: > 0 } ec ? $"\n{ec}" : ""), false);
     }
 
     private async void OnRefrescar(object sender, RoutedEventArgs e) => await RefrescarAsync();
@@ -255,11 +255,11 @@ public partial class HistorialView : UserControl
         var (r, error) = await ApiClient.Instancia.CancelarAsync(f.F.Id, new CancelarFacturaRequest(dlg.Motivo, dlg.FolioSustitucion));
         await RefrescarAsync();
         if (error is not null)
-            AvisoDialog.Mostrar(Window.GetWindow(this), $"No se pudo cancelar {f.SerieFolio}", error);
+            AvisoDialog.Mostrar(Window.GetWindow(this), $"No se pudo cancelar {f.SerieFolio}", error, true);
         else
             AvisoDialog.Mostrar(Window.GetWindow(this), $"Cancelación de {f.SerieFolio}",
                 $"Estado: {r!.Estado}" + (r.Aviso is { Length: > 0 } av ? $"\n\n{av}" : "")
-                + (r.Error is { Length: > 0 } er ? $"\n{er}" : ""));
+                + (r.Error is { Length: > 0 } er ? $"\n{er}" : ""), false);
     }
 
     /// <summary>En vez de pedir otro monto, toma los datos del XML y los deja en el
@@ -311,13 +311,13 @@ public partial class HistorialView : UserControl
         if (tipoCambio is null && f.Moneda != "MXN") return;
 
         var (r, error) = await ApiClient.Instancia.NotaCreditoAsync(f.F.Id,
-            new NotaCreditoRequest(null, dlg.Monto, null, Tipo: "03", TipoCambio: tipoCambio));
+            new NotaCreditoRequest(null, dlg.Monto, null, FormaPago: "03", TipoCambio: tipoCambio));
         await RefrescarAsync();
         // Treats a missing Factura as failure even without an error, and then shows the server's
         // Errores list, which may be empty.
         if (error is not null || r?.Factura is null)
             AvisoDialog.Mostrar(Window.GetWindow(this), $"No se pudo emitir la nota de crédito de {f.SerieFolio}",
-                error ?? string.Join("\n", r?.Errores ?? []));
+                error ?? string.Join("\n", r?.Errores ?? []), true);
         else
             AvisoDialog.Mostrar(Window.GetWindow(this), "Nota de crédito emitida",
                 $"{r.Factura.Serie}-{r.Factura.Folio} por {r.Factura.Total:C2}\nUUID: {r.Factura.Uuid}", false);
@@ -340,7 +340,7 @@ public partial class HistorialView : UserControl
         // installment number and the remaining balance.
         if (error is not null || r?.Pago is null)
             AvisoDialog.Mostrar(Window.GetWindow(this), $"No se pudo registrar el pago de {f.SerieFolio}",
-                error ?? string.Join("\n", r?.Errores ?? []));
+                error ?? string.Join("\n", r?.Errores ?? []), true);
         else
             AvisoDialog.Mostrar(Window.GetWindow(this), "Pago registrado",
                 $"Complemento {r.Pago.Serie}-{r.Pago.Folio} (parcialidad {r.NumParcialidad})\n" +

@@ -135,7 +135,7 @@ public partial class RecibidasView : UserControl
         // no company, the RFC filter is null as well.
         var lista = await ApiClient.Instancia.ListarRecibidasAsync(
             string.IsNullOrWhiteSpace(BuscarBox.Text) ? null : BuscarBox.Text.Trim(),
-            empresaRfc: EmpresaSeleccionada?.Rfc);
+            receptorRfc: EmpresaSeleccionada?.Rfc);
         RecibidasGrid.ItemsSource = lista.Select(f => new RecibidaFila(f)).ToList();
         // For example, 12 rows with a company selected read "12 CFDIs recibidos de" followed by
         // that company's RFC.

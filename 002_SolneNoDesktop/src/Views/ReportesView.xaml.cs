@@ -8,6 +8,7 @@
  * chooses.
  */
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;

@@ -3,6 +3,7 @@
  * exist and the password is not empty, then reads both files whole, encodes them as Base64 and
  * puts them with the password in Resultado for the caller.
  */
+using System.IO;
 using System.Windows;
 using SolneNo.Desktop.Servicios;
 using Microsoft.Win32;
