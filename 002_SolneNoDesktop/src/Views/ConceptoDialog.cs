@@ -55,8 +55,8 @@ public partial class ConceptoDialog : DialogoBase
     {
         foreach (var item in IvaCombo.Items)
         {
-            // Compares the first word of each item's text, so "16 %" matches "16" and "Exento"
-            // matches itself; with no match the XAML default "16 %" stays selected.
+            // Compares the first word of each item's text, so "16 %" matches "16" and "EX Exento"
+            // matches "EX"; with no match the XAML default "16 %" stays selected.
             if (item is ComboBoxItem cbi && (cbi.Content as string)!.Split(' ')[0] == iva)
             {
                 IvaCombo.SelectedItem = item;
@@ -118,7 +118,7 @@ public partial class ConceptoDialog : DialogoBase
         try
         {
             // Takes the same first word that SeleccionaIva matches, so the request carries "16",
-            // "8", "0" or "Exento".
+            // "8", "0" or "EX" (the key EmitirView reads).
             var iva = ((IvaCombo.SelectedItem as ComboBoxItem)?.Content as string)!.Split(' ')[0];
 
             // Id 0 marks a new concept, while edit mode sends the original Id; blank optional
