@@ -31,7 +31,7 @@ public static class RecibidasRutas
             var e = await db.EmpresasEmisoras.FirstOrDefaultAsync(x => x.Id == req.EmpresaId);
             if (e is null) return Respuestas.Error("Empresa no encontrada.", 404);
             // El SAT exige la e.firma vigente de quien pide la descarga.
-            if (e.FielCer is null || e.FielVigenteHasta is not { } vigencia || vigencia < DateTime.UtcNow)
+            if (e.FielCer is null || e.FielVigenteHasta is not { } vigencia || vigencia < DateTime.Now)
                 return Respuestas.Error($"{e.Rfc} no tiene e.firma vigente; súbela para descargar sus CFDI.");
             if (req.Hasta < req.Desde) return Respuestas.Error("Revisa el rango de fechas.");
             var s = new SolicitudDescargaSat
