@@ -15,6 +15,47 @@ public sealed class ReportesTests(ServidorApi servidor)
     private static readonly DateTime Hoy = DateTime.Today;
 
     [Fact]
+    public async Task ReporteNetaLaNotaDeCreditoYApartaLaCancelada()
+    {
+        var e = await EmpresaConCsd("REP010101AA1", "601");
+        var factura = await Emitir(e, 1000m);
+        Assert.Null((await Api.NotaCreditoAsync(factura.Id, new NotaCreditoRequest(Monto: 116m))).Error);
+        Assert.Null((await Api.CancelarAsync((await Emitir(e, 300m)).Id, new CancelarFacturaRequest("02"))).Error);
+
+        var r = (await Api.ReporteResumenAsync(Hoy, Hoy, e.Rfc))!;
+        Assert.Equal((1, 1, 1, 1000m, 160m, 1160m, 116m, 1044m),
+            (r.FacturasIngreso, r.NotasCredito, r.Canceladas, r.SubTotal, r.ImpuestosTrasladados, r.TotalIngresos, r.TotalNotasCredito, r.VentasNetas));
+        var cliente = Assert.Single((await Api.ReportePorClienteAsync(Hoy, Hoy, e.Rfc))!);
+        Assert.Equal(("CLI010101AA1 — CLIENTE", 1, 1, 900m, 1044m), (cliente.Concepto, cliente.Facturas, cliente.NotasCredito, cliente.SubTotal, cliente.Total));
+        Assert.Equal(Hoy.ToString("yyyy-MM"), Assert.Single((await Api.ReportePorMesAsync(Hoy, Hoy, e.Rfc))!).Concepto);
+        Assert.Equal(["Resumen", "Por cliente", "Por mes"], MiniExcel.GetSheetNames(new MemoryStream(await Api.ReporteExcelAsync(Hoy, Hoy, e.Rfc))));
+    }
+
+    [Fact]
+    public async Task AnioResicoConIngresoCobradoEnDosMeses()
+    {
+        var e = await EmpresaConCsd("PEGJ800101AB1", "626");
+        await Emitir(e, 20000m);
+        // PPD: cuenta cuando se cobra, con los pagos de marzo y julio del año pasado.
+        var ppd = await Emitir(e, 40000m, "PPD");
+        var anio = Hoy.Year - 1;
+        Assert.Null((await Api.RegistrarPagoAsync(ppd.Id, new RegistrarPagoRequest(34800m, FechaPago: new DateTime(anio, 3, 10)))).Error);
+        Assert.Null((await Api.RegistrarPagoAsync(ppd.Id, new RegistrarPagoRequest(11600m, FechaPago: new DateTime(anio, 7, 10)))).Error);
+
+        var a = (await Api.FiscalResicoAnualAsync(e.Rfc, anio))!;
+        Assert.Equal((true, "ResicoPersonaFisica", 40000m, 430m, 6400m, 6400m, 40000m, 2),
+            (a.EsResico, a.MetodoIsr, a.IngresoAcumulado, a.IsrACargoAcumulado, a.IvaCobradoAcumulado, a.IvaACargoAcumulado, a.IngresoProyectadoAnual, a.MesesConCargoVencido));
+        Assert.Equal(12, a.Meses.Count);
+        var marzo = a.Meses[2];
+        Assert.Equal((30000m, 0.011m, 330m, new DateTime(anio, 4, 17), true), (marzo.IngresoCobrado, marzo.Tasa, marzo.IsrACargo, marzo.FechaLimite, marzo.Vencida));
+        Assert.Equal((10000m, 100m), (a.Meses[6].IngresoCobrado, a.Meses[6].IsrACargo));
+        // Este año solo cuenta la PUE, cobrada al emitirla.
+        Assert.Equal(20000m, (await Api.FiscalPorEmisorAsync(Hoy.Year))!.Single(x => x.EmisorRfc == e.Rfc).IngresoAcumulado);
+        var papel = await Api.FiscalPapelTrabajoAsync(e.Rfc, anio);
+        Assert.Equal(12, MiniExcel.Query(new MemoryStream(papel), useHeaderRow: true, sheetName: "Meses").Count());
+    }
+
+    [Fact]
     public async Task DiotUnRenglonPorProveedorDeLosDeduciblesPagadosEnElMes()
     {
         await servidor.EntrarAdmin();
@@ -34,5 +75,22 @@ public sealed class ReportesTests(ServidorApi servidor)
                 Convert.ToDecimal(f["IvaAcreditable"]), Convert.ToDecimal(f["IvaRetenido"])))
             .ToList();
         Assert.Equal([("PRO040404DD4", "04", 2, 1500m, 240m, 106.67m), ("PRO050505EE5", "04", 1, 200m, 32m, 0m)], filas);
+    }
+
+    private async Task<EmisorResumen> EmpresaConCsd(string rfc, string regimen)
+    {
+        await servidor.EntrarAdmin();
+        var (e, _) = await Api.CrearEmisorAsync(new CrearEmisorRequest(rfc, "EMPRESA " + rfc, regimen, "01000"));
+        var par = ParCsdPrueba.Crear(rfc);
+        Assert.Null((await Api.SubirCsdAsync(e!.Id, new SubirCsdRequest(Convert.ToBase64String(par.Cer), Convert.ToBase64String(par.Key), par.Password))).Error);
+        return e;
+    }
+
+    private async Task<FacturaResumen> Emitir(EmisorResumen e, decimal valor, string metodo = "PUE")
+    {
+        var (r, error) = await Api.EmitirAsync(new EmitirFacturaRequest("A", metodo == "PUE" ? "03" : "99", metodo,
+            new ReceptorRequest("CLI010101AA1", "CLIENTE", "01000", "601", "G03"), [new ConceptoRequest("80101500", 1, "E48", "Asesoría", valor)], e.Id));
+        Assert.Null(error);
+        return r!.Factura;
     }
 }
