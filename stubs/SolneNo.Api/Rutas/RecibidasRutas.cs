@@ -211,7 +211,7 @@ public sealed class VerificadorRecibidas(IServiceScopeFactory scopes, DescargaSa
                         await RecibidasRutas.Verificar(s, db, sat);
                 }
             }
-            await Task.Delay(TimeSpan.FromSeconds(20), ct);
+            await Task.Delay(TimeSpan.FromSeconds(5), ct);
         }
     }
 }

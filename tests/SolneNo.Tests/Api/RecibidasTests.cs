@@ -1,7 +1,7 @@
 /*
  * CFDI recibidos por el ApiClient del escritorio, como RecibidasView: la solicitud de descarga
  * exige e.firma, verificarla guarda cada CFDI de la carpeta del SAT simulado una sola vez, y las
- * marcas de deducible y pago y el estado SAT de un recibido.
+ * marcas de deducible y pago, el estado SAT de un recibido y la verificación automática.
  */
 using System.Globalization;
 using System.Text;
@@ -66,6 +66,23 @@ public sealed class RecibidasTests(ServidorApi servidor)
         Assert.Equal("Vigente", (await Api.VerificarSatRecibidaAsync(g.Id)).Data!.Estado);
         File.Delete(archivo);
         Assert.Equal("No Encontrado", (await Api.VerificarSatRecibidaAsync(g.Id)).Data!.Estado);
+    }
+
+    [Fact]
+    public async Task VerificacionAutomaticaDescargaSolaLasPendientes()
+    {
+        await servidor.EntrarAdmin();
+        var e = await EmpresaConFiel(Api, "AUT010101AA1");
+        Cfdi(servidor, "PRO070707GG7", e.Rfc, Hoy, 100m);
+        var (s, _) = await Api.CrearSolicitudDescargaAsync(Hoy, Hoy, e.Id);
+        Assert.Null((await Api.GuardarConfigRecibidasAsync(true, 1)).Item2);
+        try
+        {
+            for (var i = 0; i < 40 && (await Api.ListarSolicitudesDescargaAsync())!.Single(x => x.Id == s!.Id).Estado != "Terminada"; i++)
+                await Task.Delay(250);
+            Assert.Single((await Api.ListarRecibidasAsync(receptorRfc: e.Rfc))!);
+        }
+        finally { await Api.GuardarConfigRecibidasAsync(false, 60); }
     }
 
     /// <summary>Empresa nueva con e.firma, como EmisoresView y FielDialog.</summary>
