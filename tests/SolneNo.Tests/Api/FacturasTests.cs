@@ -16,19 +16,7 @@ public sealed class FacturasTests(ServidorApi servidor)
     private static readonly ConceptoRequest Servicio = new("80101500", 1, "E48", "Asesoría fiscal", 1000m, Iva: "16", RetIsrTasa: 0.10m);
     private static readonly ConceptoRequest Producto = new("43211503", 2, "H87", "Laptop", 500m, Iva: "16");
 
-    /// <summary>Empresa de la cuenta Casa con su CSD subido por la ruta de la parte 2.</summary>
-    private async Task<EmisorResumen> EmpresaConCsd(string rfc) => (await EmpresaYCsd(rfc)).Empresa;
-
-    private async Task<(EmisorResumen Empresa, ParCsdPrueba Csd)> EmpresaYCsd(string rfc)
-    {
-        await servidor.EntrarAdmin();
-        var (empresa, error) = await Api.CrearEmisorAsync(new CrearEmisorRequest(rfc, "EMPRESA DE PRUEBA", "601", "64000"));
-        Assert.Null(error);
-        var par = ParCsdPrueba.Crear(rfc);
-        (empresa, error) = await Api.SubirCsdAsync(empresa!.Id, new SubirCsdRequest(Convert.ToBase64String(par.Cer), Convert.ToBase64String(par.Key), par.Password));
-        Assert.Null(error);
-        return (empresa!, par);
-    }
+    private async Task<EmisorResumen> EmpresaConCsd(string rfc) => (await servidor.EmpresaConCsd(rfc)).Empresa;
 
     private static EmitirFacturaRequest Factura(int empresaId, string rfcReceptor, params ConceptoRequest[] conceptos) =>
         new("A", "03", "PUE", new ReceptorRequest(rfcReceptor, "Cliente de Prueba", "06000", "601", "G03"), [.. conceptos], empresaId);
@@ -43,7 +31,7 @@ public sealed class FacturasTests(ServidorApi servidor)
     [Fact]
     public async Task Emite_con_iva_y_retencion_sella_timbra_y_consume_un_timbre()
     {
-        var (empresa, par) = await EmpresaYCsd("FAC010101AA1");
+        var (empresa, par) = await servidor.EmpresaConCsd("FAC010101AA1");
         var consumidos = (await Api.ObtenerTimbresAsync())!.Consumidos;
 
         var resp = await Emitir(Factura(empresa.Id, "CLI010101AB1", Servicio, Producto));

@@ -18,17 +18,7 @@ public sealed class OperacionesTests(ServidorApi servidor)
 
     private static ReceptorRequest Cliente(string rfc) => new(rfc, "Cliente de Prueba", "06000", "601", "G03");
 
-    /// <summary>Empresa de la cuenta Casa con su CSD subido por la ruta de la parte 2.</summary>
-    private async Task<int> EmpresaConCsd(string rfc)
-    {
-        await servidor.EntrarAdmin();
-        var (empresa, error) = await Api.CrearEmisorAsync(new CrearEmisorRequest(rfc, "EMPRESA DE PRUEBA", "601", "64000"));
-        Assert.Null(error);
-        var par = ParCsdPrueba.Crear(rfc);
-        (empresa, error) = await Api.SubirCsdAsync(empresa!.Id, new SubirCsdRequest(Convert.ToBase64String(par.Cer), Convert.ToBase64String(par.Key), par.Password));
-        Assert.Null(error);
-        return empresa!.Id;
-    }
+    private async Task<int> EmpresaConCsd(string rfc) => (await servidor.EmpresaConCsd(rfc)).Empresa.Id;
 
     private static EmitirFacturaRequest Factura(int empresaId, string metodoPago = "PUE") =>
         new("A", metodoPago == "PPD" ? "99" : "03", metodoPago, Cliente("CLI010101AB1"), [Servicio], empresaId);

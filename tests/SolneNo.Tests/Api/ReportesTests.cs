@@ -77,14 +77,7 @@ public sealed class ReportesTests(ServidorApi servidor)
         Assert.Equal([("PRO040404DD4", "04", 2, 1500m, 240m, 106.67m), ("PRO050505EE5", "04", 1, 200m, 32m, 0m)], filas);
     }
 
-    private async Task<EmisorResumen> EmpresaConCsd(string rfc, string regimen)
-    {
-        await servidor.EntrarAdmin();
-        var (e, _) = await Api.CrearEmisorAsync(new CrearEmisorRequest(rfc, "EMPRESA " + rfc, regimen, "01000"));
-        var par = ParCsdPrueba.Crear(rfc);
-        Assert.Null((await Api.SubirCsdAsync(e!.Id, new SubirCsdRequest(Convert.ToBase64String(par.Cer), Convert.ToBase64String(par.Key), par.Password))).Error);
-        return e;
-    }
+    private async Task<EmisorResumen> EmpresaConCsd(string rfc, string regimen) => (await servidor.EmpresaConCsd(rfc, regimen)).Empresa;
 
     private async Task<FacturaResumen> Emitir(EmisorResumen e, decimal valor, string metodo = "PUE")
     {

@@ -56,6 +56,18 @@ public sealed class ServidorApi : IAsyncLifetime
     /// <summary>Entra como el admin de la cuenta Casa.</summary>
     public async Task EntrarAdmin() => Assert.Null(await Api.LoginAsync(AdminEmail, AdminPassword));
 
+    /// <summary>Entra como admin y da de alta en la cuenta Casa una empresa con un CSD de prueba (rutas de la parte 2).</summary>
+    public async Task<(EmisorResumen Empresa, ParCsdPrueba Csd)> EmpresaConCsd(string rfc, string regimen = "601")
+    {
+        await EntrarAdmin();
+        var (empresa, error) = await Api.CrearEmisorAsync(new CrearEmisorRequest(rfc, "EMPRESA " + rfc, regimen, "64000"));
+        Assert.Null(error);
+        var par = ParCsdPrueba.Crear(rfc);
+        (empresa, error) = await Api.SubirCsdAsync(empresa!.Id, new SubirCsdRequest(Convert.ToBase64String(par.Cer), Convert.ToBase64String(par.Key), par.Password));
+        Assert.Null(error);
+        return (empresa!, par);
+    }
+
     public async Task DisposeAsync()
     {
         await _app.StopAsync();
