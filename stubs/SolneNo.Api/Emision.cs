@@ -116,6 +116,19 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
         return RevisarCsd(empresa) is { } error ? (null, error) : (empresa, null);
     }
 
+    /// <summary>
+    /// La empresa que emite la petición y su comprobante armado (sin sellar); error si falta la
+    /// empresa o su CSD, no hay conceptos o una regla del Core lo rechaza.
+    /// </summary>
+    public async Task<(EmpresaEmisora? Empresa, Comprobante? Comprobante, string? Error)> ArmarAsync(EmitirFacturaRequest req, string tipo = "I")
+    {
+        var (empresa, error) = await EmpresaParaEmitirAsync(req.EmpresaId);
+        if (empresa is null) return (null, null, error);
+        if (req.Conceptos is not { Count: > 0 }) return (null, null, "Agrega al menos un concepto.");
+        try { return (empresa, ArmarComprobante(req, empresa, tipo), null); }
+        catch (InvalidOperationException ex) { return (null, null, ex.Message); }
+    }
+
     /// <summary>Null si la empresa tiene CSD vigente; si no, el motivo del rechazo.</summary>
     public static string? RevisarCsd(EmpresaEmisora empresa) =>
         empresa.CsdCer is null || empresa.CsdKey is null ? $"La empresa {empresa.Rfc} no tiene CSD; súbelo en EMPRESAS."
@@ -141,8 +154,6 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
         catch (InvalidOperationException ex) { return new(null, [ex.Message], []); }
         using (csd)
         {
-            if (csd.ValidoHasta < DateTime.Now) return new(null, [$"El CSD de {empresa.Rfc} venció el {csd.ValidoHasta:dd/MM/yyyy}; sube uno vigente."], []);
-
             var serie = comprobante.Serie?.Trim() ?? "";
             var consecutivo = await db.SerieFolios.FirstOrDefaultAsync(s => s.EmisorRfc == empresa.Rfc && s.Serie == serie, ct);
             if (consecutivo is null) db.SerieFolios.Add(consecutivo = new SerieFolio { EmisorRfc = empresa.Rfc, Serie = serie });
@@ -315,14 +326,31 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
     public async Task<(EnviarFacturaResponse? Data, string? Error)> EnviarAsync(FacturaEmitida f, string? email)
     {
         if (f.Uuid is null) return (null, $"{Etiqueta(f)} no está timbrada; timbrala antes de enviarla.");
-        var para = string.IsNullOrWhiteSpace(email)
-            ? (await db.Clientes.IgnoreQueryFilters().FirstOrDefaultAsync(c => c.CuentaId == f.CuentaId && c.Rfc == f.ReceptorRfc))?.Email
-            : email.Trim();
-        if (string.IsNullOrWhiteSpace(para)) return (null, $"El cliente {f.ReceptorRfc} no tiene correo registrado; captura uno.");
+        var (para, error) = await DestinoAsync(email, f.CuentaId, f.ReceptorRfc);
+        if (para is null) return (null, error);
         var nombre = Etiqueta(f);
         correo.Enviar(para, $"CFDI {nombre} de {f.EmisorRfc}",
             $"Le enviamos el CFDI {nombre} (UUID {f.Uuid}) por {f.Total:0.00} {f.Moneda}. Se adjuntan el XML y el PDF.",
             ($"{nombre}.xml", Encoding.UTF8.GetBytes(f.Xml)), ($"{nombre}.pdf", Pdf(f)));
         return (new EnviarFacturaResponse(para, DateTime.UtcNow), null);
+    }
+
+    /// <summary>Tras emitir, manda el correo si la petición lo pide; si no se pudo, queda como advertencia.</summary>
+    public async Task EnviarSiSePideAsync(ResultadoEmision r, EmitirFacturaRequest req)
+    {
+        if (r.Factura is not null && req.EnviarCorreo && (await EnviarAsync(r.Factura, req.EmailEnvio)).Error is { } errorCorreo)
+            r.Advertencias.Add("No se envió por correo: " + errorCorreo);
+    }
+
+    /// <summary>
+    /// El correo dado o, sin él, el del cliente con ese RFC en la cuenta del documento; error si no
+    /// hay ninguno.
+    /// </summary>
+    public async Task<(string? Para, string? Error)> DestinoAsync(string? email, int cuentaId, string? rfc)
+    {
+        var para = string.IsNullOrWhiteSpace(email)
+            ? (await db.Clientes.IgnoreQueryFilters().FirstOrDefaultAsync(c => c.CuentaId == cuentaId && c.Rfc == rfc))?.Email
+            : email.Trim();
+        return string.IsNullOrWhiteSpace(para) ? (null, $"El cliente {rfc} no tiene correo registrado; captura uno.") : (para, null);
     }
 }

@@ -34,6 +34,7 @@ public static class Programa
             var db = scope.ServiceProvider.GetRequiredService<FacturaDbContext>();
             db.Database.EnsureCreated();
             AuthRutas.CrearAdminInicial(db, cfg);
+            CatalogosRutas.CargarCatalogos(db);
         }
 
         app.MapAuth();

@@ -12,6 +12,9 @@ namespace SolneNo.Api;
 public sealed record Sesion(string Token, int UsuarioId, string Email, string Rol, int CuentaId, bool EsCasa, DateTime ExpiraUtc)
 {
     public bool EsAdmin => Rol == "Admin";
+
+    /// <summary>Cuenta de un alta: solo la cuenta Casa elige otra; los demás dan de alta en la suya.</summary>
+    public int CuentaPara(int? pedida) => EsCasa && pedida is int c ? c : CuentaId;
 }
 
 /// <summary>Alcance de una petición: la cuenta Casa ve todas las cuentas (filtro null).</summary>

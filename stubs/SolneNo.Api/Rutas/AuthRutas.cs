@@ -133,11 +133,9 @@ public static class AuthRutas
             var email = Normaliza(req.Email);
             if (req.PasswordTemporal.Length < 8) return Respuestas.Error("La contraseña temporal necesita al menos 8 caracteres.");
             if (await db.Usuarios.IgnoreQueryFilters().AnyAsync(x => x.Email == email)) return Respuestas.Error("Ya existe un usuario con ese correo.");
-            var s = ctx.Sesion();
-            // Solo la cuenta Casa elige la cuenta del usuario nuevo; los demás lo crean en la suya.
             var u = new Usuario
             {
-                CuentaId = s.EsCasa && req.CuentaId is int c ? c : s.CuentaId,
+                CuentaId = ctx.Sesion().CuentaPara(req.CuentaId),
                 Email = email,
                 NombreCompleto = req.NombreCompleto.Trim(),
                 Rol = req.Rol,

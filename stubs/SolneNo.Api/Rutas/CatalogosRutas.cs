@@ -14,9 +14,6 @@ public static class CatalogosRutas
 {
     public static void MapCatalogos(this WebApplication app)
     {
-        using (var scope = app.Services.CreateScope())
-            CargarCatalogos(scope.ServiceProvider.GetRequiredService<FacturaDbContext>());
-
         app.MapGroup("/api/catalogos").ConSesion().MapGet("/{tipo}", async (string tipo, FacturaDbContext db, int top = 20, string? q = null) =>
         {
             var consulta = db.CatalogosSat.Where(c => c.Tipo == tipo);
@@ -127,7 +124,7 @@ public static class CatalogosRutas
     }
 
     /// <summary>Con la tabla vacía carga Datos/catalogos.json: { tipo: [[clave, descripción], …] }.</summary>
-    private static void CargarCatalogos(FacturaDbContext db)
+    public static void CargarCatalogos(FacturaDbContext db)
     {
         if (db.CatalogosSat.Any()) return;
         var ruta = Path.Combine(AppContext.BaseDirectory, "Datos", "catalogos.json");

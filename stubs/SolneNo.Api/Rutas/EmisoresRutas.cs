@@ -49,11 +49,9 @@ public static class EmisoresRutas
             var rfc = req.Rfc.Trim().ToUpperInvariant();
             // El RFC es único en toda la tabla, no por cuenta.
             if (await db.EmpresasEmisoras.IgnoreQueryFilters().AnyAsync(e => e.Rfc == rfc)) return Respuestas.Error($"Ya existe una empresa con el RFC {rfc}.");
-            var s = ctx.Sesion();
-            // Solo la cuenta Casa elige la cuenta de la empresa nueva; los demás la crean en la suya.
             var e = new EmpresaEmisora
             {
-                CuentaId = s.EsCasa && req.CuentaId is int c ? c : s.CuentaId,
+                CuentaId = ctx.Sesion().CuentaPara(req.CuentaId),
                 Rfc = rfc,
                 Nombre = req.Nombre.Trim(),
                 RegimenFiscal = req.RegimenFiscal,

@@ -48,23 +48,19 @@ public static class FacturasRutas
 
         facturas.MapPost("", async (EmitirFacturaRequest req, FacturaDbContext db, Emision emision) =>
         {
-            var (empresa, error) = await emision.EmpresaParaEmitirAsync(req.EmpresaId);
-            if (empresa is null) return Respuestas.Error(error!);
-            if (req.Conceptos is not { Count: > 0 }) return Respuestas.Error("Agrega al menos un concepto.");
+            var (empresa, comprobante, error) = await emision.ArmarAsync(req);
+            if (comprobante is null) return Respuestas.Error(error!);
             FacturaEmitida? sustituida = null;
             if (req.SustituyeA is Guid idSustituida)
             {
                 sustituida = await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == idSustituida);
                 if (sustituida?.Uuid is null) return Respuestas.Error("La factura a sustituir no existe o no está timbrada.");
             }
-            Comprobante comprobante;
-            try { comprobante = Emision.ArmarComprobante(req, empresa); }
-            catch (InvalidOperationException ex) { return Respuestas.Error(ex.Message); }
             // La sustitución relaciona el CFDI anterior con el tipo 04.
             if (sustituida is not null)
                 comprobante.CfdiRelacionados.Add(new CfdiRelacionados { TipoRelacion = "04", Relacionados = [new CfdiRelacionado { Uuid = sustituida.Uuid! }] });
 
-            var r = await emision.SellarTimbrarYGuardarAsync(empresa, comprobante, new FacturaEmitida { FacturaRelacionadaId = sustituida?.Id });
+            var r = await emision.SellarTimbrarYGuardarAsync(empresa!, comprobante, new FacturaEmitida { FacturaRelacionadaId = sustituida?.Id });
             if (r.Factura is { Uuid: { } uuid } factura)
             {
                 // La anterior se cancela sola con motivo 01; si el PAC no la cancela, queda el folio para cancelarla a mano.
@@ -84,8 +80,7 @@ public static class FacturasRutas
                 foreach (var frecuente in await db.ConceptosFrecuentes.Where(c => c.CuentaId == factura.CuentaId && descripciones.Contains(c.Descripcion)).ToListAsync())
                     frecuente.VecesUsado++;
                 await db.SaveChangesAsync();
-                if (req.EnviarCorreo && (await emision.EnviarAsync(factura, req.EmailEnvio)).Error is { } errorCorreo)
-                    r.Advertencias.Add("No se envió por correo: " + errorCorreo);
+                await emision.EnviarSiSePideAsync(r, req);
             }
             return emision.Responder(r);
         });
@@ -157,7 +152,7 @@ public static class FacturasRutas
         });
     }
 
-    private static IResult NoEncontrada() => Respuestas.Error("Factura no encontrada.", 404);
+    internal static IResult NoEncontrada() => Respuestas.Error("Factura no encontrada.", 404);
 
     /// <summary>
     /// El CFDI guardado leído de vuelta como petición de emisión que lo sustituye: receptor,

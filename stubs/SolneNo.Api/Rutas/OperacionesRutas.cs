@@ -26,7 +26,7 @@ public static class OperacionesRutas
 
         facturas.MapPost("/{id:guid}/cancelar", async (Guid id, CancelarFacturaRequest req, FacturaDbContext db, Emision emision) =>
         {
-            if (await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == id) is not { } f) return NoEncontrada();
+            if (await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == id) is not { } f) return FacturasRutas.NoEncontrada();
             if (f.Uuid is null || f.Estado == EstadoFactura.Cancelada) return Respuestas.Error($"{Emision.Etiqueta(f)} no está timbrada o ya está cancelada.");
             var folio = req.Motivo == "01" ? req.FolioSustitucion?.Trim() : null;
             if (req.Motivo == "01" && string.IsNullOrEmpty(folio)) return Respuestas.Error("El motivo 01 requiere el folio fiscal (UUID) del CFDI que la sustituye.");
@@ -43,7 +43,7 @@ public static class OperacionesRutas
 
         facturas.MapPost("/{id:guid}/nota-credito", async (Guid id, NotaCreditoRequest req, FacturaDbContext db, Emision emision) =>
         {
-            if (await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == id) is not { } f) return NoEncontrada();
+            if (await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == id) is not { } f) return FacturasRutas.NoEncontrada();
             if (f is not { Tipo: "I", Estado: EstadoFactura.Timbrada or EstadoFactura.CancelacionRechazada, Uuid: { } uuid })
                 return Respuestas.Error($"{Emision.Etiqueta(f)} no es una factura de ingreso timbrada y vigente.");
             var original = CfdiXmlSerializer.Deserializar(f.Xml);
@@ -54,17 +54,17 @@ public static class OperacionesRutas
             if (conceptos is null) return Respuestas.Error("Indica el monto o los conceptos de la nota de crédito.");
             var nota = new EmitirFacturaRequest("NC", req.FormaPago, "PUE", ReceptorDe(original, "G02"), conceptos,
                 await EmpresaIdAsync(db, f), f.Moneda, req.TipoCambio);
-            var (empresa, c, error) = await ArmarAsync(emision, nota, "E");
+            var (empresa, c, error) = await emision.ArmarAsync(nota, "E");
             if (c is null) return Respuestas.Error(error!);
             var saldo = await SaldoAsync(db, f);
             if (c.Total > saldo) return Respuestas.Error($"La nota de crédito ({c.Total:0.00}) excede el saldo de {Emision.Etiqueta(f)} ({saldo:0.00}).");
             Relacionar(c, "01", uuid);
-            return emision.Responder(await EmitirAsync(emision, empresa!, c, new FacturaEmitida { FacturaRelacionadaId = f.Id }));
+            return emision.Responder(await emision.SellarTimbrarYGuardarAsync(empresa!, c, new FacturaEmitida { FacturaRelacionadaId = f.Id }));
         }).SoloAdmin();
 
         facturas.MapPost("/{id:guid}/pagos", async (Guid id, RegistrarPagoRequest req, FacturaDbContext db, Emision emision) =>
         {
-            if (await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == id) is not { } f) return NoEncontrada();
+            if (await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == id) is not { } f) return FacturasRutas.NoEncontrada();
             if (f is not { Tipo: "I", MetodoPago: "PPD", Estado: EstadoFactura.Timbrada or EstadoFactura.CancelacionRechazada, Uuid: { } uuid })
                 return Respuestas.Error($"{Emision.Etiqueta(f)} no es una factura PPD timbrada y vigente; solo esas llevan complemento de pago.");
             var saldo = await SaldoAsync(db, f);
@@ -81,14 +81,14 @@ public static class OperacionesRutas
             // El emisor y el folio los pone Emision.
             try { c = ComprobantePagoFactory.Crear(new Emisor(), original.Receptor, empresa.LugarExpedicion, req.FechaPago ?? DateTime.Now, req.FormaDePagoP, [documento], "P", null, f.Moneda, req.TipoCambio); }
             catch (InvalidOperationException ex) { return Respuestas.Error(ex.Message); }
-            var r = await EmitirAsync(emision, empresa, c, new FacturaEmitida { FacturaRelacionadaId = f.Id, MontoPago = req.Monto });
+            var r = await emision.SellarTimbrarYGuardarAsync(empresa, c, new FacturaEmitida { FacturaRelacionadaId = f.Id, MontoPago = req.Monto });
             return r.Factura is null ? Respuestas.Errores(r.Errores)
                 : Results.Ok(new PagoResponse(emision.Resumen(r.Factura), r.Factura.Xml, r.Errores, r.Advertencias, saldo - req.Monto, parcialidad));
         }).SoloAdmin();
 
         facturas.MapPost("/{id:guid}/cobro", async (Guid id, MarcarCobroRequest req, FacturaDbContext db, Emision emision) =>
         {
-            if (await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == id) is not { } f) return NoEncontrada();
+            if (await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == id) is not { } f) return FacturasRutas.NoEncontrada();
             f.FechaCobroUtc = req.Fecha ?? DateTime.UtcNow;
             f.FormaPagoCobro = req.FormaPago;
             f.ReferenciaCobro = req.Referencia;
@@ -114,8 +114,8 @@ public static class OperacionesRutas
         {
             var anticipo = new EmitirFacturaRequest("ANT", req.FormaPago, "PUE", req.Receptor,
                 [ConceptoConIva(req.Descripcion ?? "Anticipo del bien o servicio", req.Monto, req.Iva)], req.EmpresaId);
-            var (empresa, c, error) = await ArmarAsync(emision, anticipo);
-            return c is null ? Respuestas.Error(error!) : emision.Responder(await EmitirAsync(emision, empresa!, c, new FacturaEmitida { EsAnticipo = true }));
+            var (empresa, c, error) = await emision.ArmarAsync(anticipo);
+            return c is null ? Respuestas.Error(error!) : emision.Responder(await emision.SellarTimbrarYGuardarAsync(empresa!, c, new FacturaEmitida { EsAnticipo = true }));
         });
 
         // Aplicar: la venta relacionada 07 al anticipo y un egreso por lo aplicado relacionado 07 a la venta.
@@ -136,23 +136,24 @@ public static class OperacionesRutas
                 Receptor = req.Venta.Receptor ?? ReceptorDe(cfdiAnticipo, null),
                 EmpresaId = req.Venta.EmpresaId ?? await EmpresaIdAsync(db, anticipo),
             };
-            var (empresa, c, error) = await ArmarAsync(emision, venta);
+            var (empresa, c, error) = await emision.ArmarAsync(venta);
             if (c is null) return Respuestas.Error(error!);
             Relacionar(c, "07", uuid);
-            var ingreso = await EmitirAsync(emision, empresa!, c, new FacturaEmitida { FacturaRelacionadaId = anticipo.Id }, venta);
+            var ingreso = await emision.SellarTimbrarYGuardarAsync(empresa!, c, new FacturaEmitida { FacturaRelacionadaId = anticipo.Id });
+            await emision.EnviarSiSePideAsync(ingreso, venta);
             if (ingreso.Factura is not { Uuid: { } uuidVenta } facturaVenta)
                 return Respuestas.Errores(ingreso.Factura is null ? ingreso.Errores : ingreso.Advertencias);
 
             var aplicacion = new AplicacionAnticipo { AnticipoFacturaId = anticipo.Id, FacturaIngresoId = facturaVenta.Id, Monto = req.MontoAAplicar };
             db.AplicacionesAnticipo.Add(aplicacion);
-            var (_, egreso, errorEgreso) = await ArmarAsync(emision, new EmitirFacturaRequest("NC", "30", "PUE", ReceptorDe(cfdiAnticipo, "G02"),
+            var (_, egreso, errorEgreso) = await emision.ArmarAsync(new EmitirFacturaRequest("NC", "30", "PUE", ReceptorDe(cfdiAnticipo, "G02"),
                 [ConceptoConIva("Aplicación de anticipo", req.MontoAAplicar, IvaDe(cfdiAnticipo))], empresa!.Id, anticipo.Moneda, cfdiAnticipo.TipoCambio), "E");
             ResultadoEmision e;
             if (egreso is null) e = new(null, [errorEgreso!], []);
             else
             {
                 Relacionar(egreso, "07", uuidVenta);
-                e = await EmitirAsync(emision, empresa, egreso, new FacturaEmitida { FacturaRelacionadaId = facturaVenta.Id });
+                e = await emision.SellarTimbrarYGuardarAsync(empresa, egreso, new FacturaEmitida { FacturaRelacionadaId = facturaVenta.Id });
             }
             aplicacion.FacturaEgresoId = e.Factura?.Id;
             await db.SaveChangesAsync();
@@ -170,7 +171,7 @@ public static class OperacionesRutas
         // Sin sellar: se guarda la petición y los totales que da ConstructorComprobante.
         prefacturas.MapPost("", async (EmitirFacturaRequest req, FacturaDbContext db, Emision emision) =>
         {
-            var (empresa, c, error) = await ArmarAsync(emision, req);
+            var (empresa, c, error) = await emision.ArmarAsync(req);
             if (c is null) return Respuestas.Error(error!);
             var p = new Prefactura
             {
@@ -189,13 +190,11 @@ public static class OperacionesRutas
             return Results.Ok(Resumen(p));
         });
 
-        prefacturas.MapPost("/{id:guid}/enviar", async (Guid id, EnviarFacturaRequest req, FacturaDbContext db, Correo correo) =>
+        prefacturas.MapPost("/{id:guid}/enviar", async (Guid id, EnviarFacturaRequest req, FacturaDbContext db, Emision emision, Correo correo) =>
         {
             if (await db.Prefacturas.FirstOrDefaultAsync(p => p.Id == id) is not { } p) return PrefacturaNoEncontrada();
-            var para = string.IsNullOrWhiteSpace(req.Email)
-                ? (await db.Clientes.IgnoreQueryFilters().FirstOrDefaultAsync(c => c.CuentaId == p.CuentaId && c.Rfc == p.ReceptorRfc))?.Email
-                : req.Email.Trim();
-            if (string.IsNullOrWhiteSpace(para)) return Respuestas.Error($"El cliente {p.ReceptorRfc} no tiene correo registrado; captura uno.");
+            var (para, error) = await emision.DestinoAsync(req.Email, p.CuentaId, p.ReceptorRfc);
+            if (para is null) return Respuestas.Error(error!);
             correo.Enviar(para, $"Prefactura {Folio(p)} de {p.EmisorRfc}",
                 $"Le enviamos para su revisión la prefactura {Folio(p)} por {p.Total:0.00} {p.Moneda}. No es un comprobante fiscal.",
                 ($"Prefactura_{Folio(p)}.pdf", Pdf(p)));
@@ -209,9 +208,10 @@ public static class OperacionesRutas
             if (await db.Prefacturas.FirstOrDefaultAsync(p => p.Id == id) is not { } p) return PrefacturaNoEncontrada();
             if (p.Estado != EstadoPrefactura.Pendiente) return Respuestas.Error($"La prefactura {Folio(p)} está {p.Estado}; ya no se puede facturar.");
             var venta = JsonSerializer.Deserialize<EmitirFacturaRequest>(p.RequestJson, Json)! with { EnviarCorreo = req.EnviarCorreo, EmailEnvio = req.EmailEnvio };
-            var (empresa, c, error) = await ArmarAsync(emision, venta);
+            var (empresa, c, error) = await emision.ArmarAsync(venta);
             if (c is null) return Respuestas.Error(error!);
-            var r = await EmitirAsync(emision, empresa!, c, new FacturaEmitida(), venta);
+            var r = await emision.SellarTimbrarYGuardarAsync(empresa!, c, new FacturaEmitida());
+            await emision.EnviarSiSePideAsync(r, venta);
             if (r.Factura is not null)
             {
                 p.Estado = EstadoPrefactura.Facturada;
@@ -235,31 +235,7 @@ public static class OperacionesRutas
                 : PrefacturaNoEncontrada());
     }
 
-    private static IResult NoEncontrada() => Respuestas.Error("Factura no encontrada.", 404);
-
     private static IResult PrefacturaNoEncontrada() => Respuestas.Error("Prefactura no encontrada.", 404);
-
-    /// <summary>
-    /// La empresa que emite la petición y su comprobante armado por Emision (sin sellar); error si
-    /// falta la empresa o su CSD, no hay conceptos o una regla del Core lo rechaza.
-    /// </summary>
-    private static async Task<(EmpresaEmisora? Empresa, Comprobante? Comprobante, string? Error)> ArmarAsync(Emision emision, EmitirFacturaRequest req, string tipo = "I")
-    {
-        var (empresa, error) = await emision.EmpresaParaEmitirAsync(req.EmpresaId);
-        if (empresa is null) return (null, null, error);
-        if (req.Conceptos is not { Count: > 0 }) return (null, null, "Agrega al menos un concepto.");
-        try { return (empresa, Emision.ArmarComprobante(req, empresa, tipo), null); }
-        catch (InvalidOperationException ex) { return (null, null, ex.Message); }
-    }
-
-    /// <summary>Sella, timbra y guarda con Emision y, como la emisión de la parte 3, envía el correo si la petición lo pide.</summary>
-    private static async Task<ResultadoEmision> EmitirAsync(Emision emision, EmpresaEmisora empresa, Comprobante c, FacturaEmitida factura, EmitirFacturaRequest? req = null)
-    {
-        var r = await emision.SellarTimbrarYGuardarAsync(empresa, c, factura);
-        if (r.Factura is not null && req is { EnviarCorreo: true } && (await emision.EnviarAsync(r.Factura, req.EmailEnvio)).Error is { } errorCorreo)
-            r.Advertencias.Add("No se envió por correo: " + errorCorreo);
-        return r;
-    }
 
     private static void Relacionar(Comprobante c, string tipoRelacion, string uuid) =>
         c.CfdiRelacionados.Add(new CfdiRelacionados { TipoRelacion = tipoRelacion, Relacionados = [new CfdiRelacionado { Uuid = uuid }] });

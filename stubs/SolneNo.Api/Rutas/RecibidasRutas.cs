@@ -14,7 +14,7 @@ namespace SolneNo.Api.Rutas;
 
 public static class RecibidasRutas
 {
-    private const string Terminada = "Terminada";
+    internal const string Terminada = "Terminada";
 
     public static void Servicios(IServiceCollection servicios, IConfiguration cfg)
     {
@@ -207,7 +207,7 @@ public sealed class VerificadorRecibidas(IServiceScopeFactory scopes, DescargaSa
                 if (c is { VerificacionAutomatica: true } && DateTime.UtcNow - ultima >= TimeSpan.FromMinutes(c.IntervaloMinutos))
                 {
                     ultima = DateTime.UtcNow;
-                    foreach (var s in await db.SolicitudesDescargaSat.Where(s => s.Estado != "Terminada").ToListAsync(ct))
+                    foreach (var s in await db.SolicitudesDescargaSat.Where(s => s.Estado != RecibidasRutas.Terminada).ToListAsync(ct))
                         await RecibidasRutas.Verificar(s, db, sat);
                 }
             }
