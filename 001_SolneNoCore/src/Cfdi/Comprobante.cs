@@ -1,7 +1,8 @@
 /*
  * Root node of a CFDI 4.0 for XmlSerializer, with the CFDI attribute order. As in its parts,
  * amounts and the date sit in XmlIgnore properties mirrored by hidden string attributes that go
- * through XmlFmt, and a null optional value writes no attribute. Child nodes follow the schema's
+ * through XmlFmt (a payment receipt, type P, writes SubTotal and Total as "0"), and a null
+ * optional value writes no attribute. Child nodes follow the schema's
  * order: InformacionGlobal, CfdiRelacionados, Emisor, Receptor, Conceptos, Impuestos,
  * Complemento, Addenda.
  */
@@ -34,7 +35,7 @@ public class Comprobante
 
     [XmlIgnore] public decimal SubTotal { get; set; }
     [XmlAttribute("SubTotal"), EditorBrowsable(EditorBrowsableState.Never)]
-    public string SubTotalXml { get => XmlFmt.Importe(SubTotal); set => SubTotal = XmlFmt.ParseDecimal(value); }
+    public string SubTotalXml { get => TipoDeComprobante == "P" ? "0" : XmlFmt.Importe(SubTotal); set => SubTotal = XmlFmt.ParseDecimal(value); }
 
     [XmlIgnore] public decimal? Descuento { get; set; }
     [XmlAttribute("Descuento"), EditorBrowsable(EditorBrowsableState.Never)]
@@ -48,7 +49,7 @@ public class Comprobante
 
     [XmlIgnore] public decimal Total { get; set; }
     [XmlAttribute("Total"), EditorBrowsable(EditorBrowsableState.Never)]
-    public string TotalXml { get => XmlFmt.Importe(Total); set => Total = XmlFmt.ParseDecimal(value); }
+    public string TotalXml { get => TipoDeComprobante == "P" ? "0" : XmlFmt.Importe(Total); set => Total = XmlFmt.ParseDecimal(value); }
 
     [XmlAttribute] public string TipoDeComprobante { get; set; } = "I";
     [XmlAttribute] public string Exportacion { get; set; } = "01";

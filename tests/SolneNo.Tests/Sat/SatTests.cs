@@ -46,14 +46,29 @@ public class SatTests
         var comprobante = Factura("EKU9003173C9");
         comprobante.NoCertificado = "30001000000500003416";
         comprobante.Certificado = "MIIB";
+        comprobante.Conceptos.Clear();
+        ConstructorComprobante.AgregarConceptos(comprobante,
+            [new ConceptoSpec("80111600", 2, "E48", "Servicio", 50m, null, null, [Iva16, new ImpuestoSpec(true, "001", "Tasa", 0.10m)])]);
 
         // Folio, Descuento, TipoCambio, NoIdentificacion y Unidad faltan; el Certificado no entra;
-        // los espacios del nombre se colapsan.
+        // los espacios del nombre se colapsan. En Impuestos del comprobante, cada total va tras
+        // sus retenciones o traslados (Anexo 20).
         Assert.Equal(
-            "||4.0|A|2025-03-04T10:20:30|03|30001000000500003416|100.00|MXN|116.00|I|01|PUE|64000" +
+            "||4.0|A|2025-03-04T10:20:30|03|30001000000500003416|100.00|MXN|106.00|I|01|PUE|64000" +
             "|EKU9003173C9|EMISOR DE PRUEBA|601|CLI010101AB1|CLIENTE|06000|601|G03" +
             "|80111600|2.00|E48|Servicio|50.00|100.00|02|100.00|002|Tasa|0.160000|16.00" +
-            "|16.00|100.00|002|Tasa|0.160000|16.00||",
+            "|100.00|001|Tasa|0.100000|10.00" +
+            "|001|10.00|10.00|100.00|002|Tasa|0.160000|16.00|16.00||",
+            CadenaOriginal.Generar(CfdiXmlSerializer.Serializar(comprobante)));
+    }
+
+    [Fact]
+    public void CadenaOriginalDelReceptorExtranjeroSigueElOrdenDelAnexo20()
+    {
+        var comprobante = Factura("EKU9003173C9");
+        comprobante.Receptor = ReceptorExtranjero.Crear("ACME INC", "64000", "USA", "98-765");
+
+        Assert.Contains("|XEXX010101000|ACME INC|64000|USA|98-765|616|S01|",
             CadenaOriginal.Generar(CfdiXmlSerializer.Serializar(comprobante)));
     }
 
@@ -73,6 +88,9 @@ public class SatTests
         var resultado = SelladorCfdi.Sellar(rep, csd);
 
         Assert.Empty(ValidadorXsd.Validar(resultado.Xml));
+        Assert.True(csd.VerificarSello(resultado.CadenaOriginal, resultado.Sello));
+        Assert.Contains("SubTotal=\"0\"", resultado.Xml);
+        Assert.Contains(" Total=\"0\"", resultado.Xml);
         Assert.EndsWith(
             "|2.0|1000.00|160.00|1360.00|2025-03-05T12:00:00|03|MXN|1|1360.00" +
             "|11111111-2222-3333-4444-555555555555|A|7|MXN|1|1|1160.00|1160.00|0.00|02|1000.00|002|Tasa|0.160000|160.00" +

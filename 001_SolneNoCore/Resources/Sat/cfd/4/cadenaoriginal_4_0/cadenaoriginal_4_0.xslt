@@ -63,10 +63,10 @@
     <xsl:apply-templates select="@Rfc"/>
     <xsl:apply-templates select="@Nombre"/>
     <xsl:apply-templates select="@DomicilioFiscalReceptor"/>
-    <xsl:apply-templates select="@RegimenFiscalReceptor"/>
-    <xsl:apply-templates select="@UsoCFDI"/>
     <xsl:apply-templates select="@ResidenciaFiscal"/>
     <xsl:apply-templates select="@NumRegIdTrib"/>
+    <xsl:apply-templates select="@RegimenFiscalReceptor"/>
+    <xsl:apply-templates select="@UsoCFDI"/>
   </xsl:template>
 
   <xsl:template match="cfdi:Concepto">
@@ -104,10 +104,10 @@
   </xsl:template>
 
   <xsl:template match="cfdi:Comprobante/cfdi:Impuestos">
-    <xsl:apply-templates select="@TotalImpuestosRetenidos"/>
-    <xsl:apply-templates select="@TotalImpuestosTrasladados"/>
     <xsl:apply-templates select="cfdi:Retenciones/cfdi:Retencion"/>
+    <xsl:apply-templates select="@TotalImpuestosRetenidos"/>
     <xsl:apply-templates select="cfdi:Traslados/cfdi:Traslado"/>
+    <xsl:apply-templates select="@TotalImpuestosTrasladados"/>
   </xsl:template>
 
   <!-- Complemento Pagos 2.0 -->
