@@ -1,8 +1,8 @@
 /*
  * Lists advance payments in a grid with their original, applied and remaining amounts, and opens
  * the dialogs that create an advance or apply one to a sale. Each action sends the dialog's
- * request through ApiClient and writes a ✔ or ❌ summary to the status text. It then reloads the
- * list so the balances match the server. The apply button is enabled only when the selected row
+ * request through ApiClient and reloads the list so the balances match the server. It then writes
+ * a ✔ or ❌ summary to the status text. The apply button is enabled only when the selected row
  * still has balance and is stamped, real or simulated.
  */
 using System.Windows;
@@ -60,11 +60,11 @@ public partial class AnticiposView : UserControl
         if (dialog.ShowDialog() != true) return;
 
         var (r, error) = await ApiClient.Instancia.CrearAnticipoAsync(dialog.Resultado!);
+        // The list reloads on success and on error alike, so the grid reflects the server's state.
+        await RefrescarAsync();
         MensajeText.Text = error is null
             ? $"✔ Anticipo {r!.Factura.Serie}-{r.Factura.Folio} por {r.Factura.Total:C2} timbrado"
             : "❌ " + error;
-        // The list reloads on success and on error alike, so the grid reflects the server's state.
-        await RefrescarAsync();
     }
 
     private async void OnAplicar(object sender, RoutedEventArgs e)
@@ -76,11 +76,11 @@ public partial class AnticiposView : UserControl
         // The call sends the advance invoice's Id; the displayed folio is used only for the dialog
         // header.
         var (r, error) = await ApiClient.Instancia.AplicarAnticipoAsync(sel.A.Factura.Id, dialog.Resultado!);
+        await RefrescarAsync();
         MensajeText.Text = error is null
             ? $"✔ Venta {r!.FacturaIngreso.Serie}-{r.FacturaIngreso.Folio} ({r.FacturaIngreso.Total:C2}) + egreso " +
               $"{r.FacturaEgreso.Serie}-{r.FacturaEgreso.Folio} — saldo restante {r.SaldoRestante:C2}"
             : "❌ " + error;
-        await RefrescarAsync();
     }
 
     /// <summary>Proyección del grid de anticipos.</summary>

@@ -80,13 +80,13 @@ public partial class CuentasView : UserControl
             return;
         }
         var (cuenta, error) = await ApiClient.Instancia.CrearCuentaAsync(dialogo.Resultado);
+        await RefrescarAsync();
         // On success the message includes the new admin's email and the temporary password from
         // the dialog, so the admin can pass them on.
         MensajeText.Text = error is null
             ? $"✔ Cuenta {cuenta!.Nombre} creada; su Admin es {dialogo.Resultado.AdminEmail} " +
               $"con contraseña temporal {dialogo.Resultado.PasswordTemporal} (díctasela; deberá cambiarla al entrar)"
             : "❌ " + error;
-        await RefrescarAsync();
     }
 
     private async void OnCambiarActiva(object sender, RoutedEventArgs e)
@@ -98,9 +98,9 @@ public partial class CuentasView : UserControl
         // The request asks for the opposite of the row's current state. The reload that follows
         // shows the state the server actually stored.
         var (cuenta, error) = await ApiClient.Instancia.CambiarActivaCuentaAsync(fila.C.Id, !fila.C.Activa);
+        await RefrescarAsync();
         MensajeText.Text = error is null
             ? $"✔ {cuenta!.Nombre} → {(cuenta.Activa ? "Activa" : "Desactivada")}"
             : "❌ " + error;
-        await RefrescarAsync();
     }
 }

@@ -2,9 +2,9 @@
  * Lists the issuing companies returned by the shared ApiClient, wrapping each one in a Fila that
  * resolves its display texts and certificate alert flags for the grid. The single grid selection
  * decides which action buttons are enabled and what the activate button says. Each action opens a
- * modal dialog owned by the hosting window or calls the API, writes the outcome into MensajeText
- * and reloads the whole list with RefrescarAsync. The constructor loads nothing, so the grid stays
- * empty until RefrescarAsync is called.
+ * modal dialog owned by the hosting window or calls the API, reloads the whole list with
+ * RefrescarAsync and then writes the outcome into MensajeText. The constructor loads nothing, so
+ * the grid stays empty until RefrescarAsync is called.
  */
 using System;
 using System.Collections.Generic;
@@ -136,12 +136,12 @@ namespace SolneNo.Desktop.Views
             if (dlg.ShowDialog() != true) return;
 
             var (creada, error) = await ApiClient.Instancia.CrearEmisorAsync(dlg.Resultado!);
+            // The list is reloaded whether creation succeeded or failed.
+            await RefrescarAsync();
             // A null error is taken as success, in which case creada is expected to be non-null.
             MensajeText.Text = error != null
                 ? "❌ " + error
                 : $"✔ Empresa {creada!.Rfc} creada; súbele su CSD para que pueda emitir.";
-            // The list is reloaded whether creation succeeded or failed.
-            await RefrescarAsync();
         }
 
         private async void OnSubirCsd(object sender, RoutedEventArgs e)
@@ -154,10 +154,10 @@ namespace SolneNo.Desktop.Views
 
             var (actualizada, error) = await ApiClient.Instancia
                 .SubirCsdAsync(fila.E.Id, dlg.Resultado!);
+            await RefrescarAsync();
             MensajeText.Text = error != null
                 ? "❌ " + error
                 : $"✔ CSD de {actualizada!.Rfc} cargado; certificado {actualizada.CsdNoCertificado} vigente hasta {actualizada.CsdVigenteHasta:yyyy-MM-dd}.";
-            await RefrescarAsync();
         }
 
         private async void OnSubirFiel(object sender, RoutedEventArgs e)
@@ -170,8 +170,8 @@ namespace SolneNo.Desktop.Views
 
             // No API call is made here; a true dialog result is taken to mean the e.firma was
             // already uploaded.
-            MensajeText.Text = $"✔ e.firma de {fila.Rfc} cargada; ya puede descargar sus CFDI recibidos.";
             await RefrescarAsync();
+            MensajeText.Text = $"✔ e.firma de {fila.Rfc} cargada; ya puede descargar sus CFDI recibidos.";
         }
 
         private async void OnConfigFiscal(object sender, RoutedEventArgs e)
@@ -184,8 +184,8 @@ namespace SolneNo.Desktop.Views
             var dlg = new ConfigFiscalDialog(fila.E) { Owner = Window.GetWindow(this) };
             if (dlg.ShowDialog() != true) return;
 
-            MensajeText.Text = $"✔ Datos fiscales de {fila.Rfc} guardados.";
             await RefrescarAsync();
+            MensajeText.Text = $"✔ Datos fiscales de {fila.Rfc} guardados.";
         }
 
         private async void OnCambiarActiva(object sender, RoutedEventArgs e)
@@ -195,10 +195,10 @@ namespace SolneNo.Desktop.Views
 
             var (actualizada, error) = await ApiClient.Instancia
                 .CambiarActivaEmisorAsync(fila.E.Id, !fila.E.Activa);
+            await RefrescarAsync();
             MensajeText.Text = error != null
                 ? "❌ " + error
                 : $"✔ {actualizada!.Rfc} → {(actualizada.Activa ? "Activa" : "Desactivada")}";
-            await RefrescarAsync();
         }
     }
 }

@@ -2,8 +2,8 @@
  * Loads pro-forma invoice summaries from the shared ApiClient into a grid and runs per-row
  * actions: save the PDF, send it for review, issue the real invoice, or discard it. Each selection
  * change re-runs ActualizarBotones, which enables actions from the row's Estado. Every action that
- * changes server state writes its outcome to MensajeText and then calls RefrescarAsync, so the
- * grid shows the server's new state.
+ * changes server state calls RefrescarAsync, so the grid shows the server's new state, and then
+ * writes its outcome to MensajeText.
  */
 using System;
 using System.Collections.Generic;
@@ -89,11 +89,11 @@ public partial class PrefacturasView : UserControl
         MensajeText.Text = "Enviando…";
         // A non-null error means failure; otherwise resp is taken to be present.
         var (resp, error) = await ApiClient.Instancia.EnviarPrefacturaAsync(f.P.Id, dlg.Email);
-        MensajeText.Text = error != null ? $"❌ {error}"
-            : $"✔ {f.Folio} enviada a {resp!.EmailDestino} para revisión";
         // The list reloads after both success and failure so the Estado and Enviada columns match
         // the server.
         await RefrescarAsync();
+        MensajeText.Text = error != null ? $"❌ {error}"
+            : $"✔ {f.Folio} enviada a {resp!.EmailDestino} para revisión";
     }
 
     private async void OnFacturar(object sender, RoutedEventArgs e)
@@ -106,6 +106,7 @@ public partial class PrefacturasView : UserControl
 
         MensajeText.Text = "Facturando…";
         var (resp, error) = await ApiClient.Instancia.FacturarPrefacturaAsync(f.P.Id, true);
+        await RefrescarAsync();
         // Failure is either a call error or a response without Factura, in which case the server's
         // Errores list is joined with "; ".
         if (error != null || resp?.Factura == null)
@@ -119,15 +120,14 @@ public partial class PrefacturasView : UserControl
             var aviso = resp.Advertencias.Count > 0 ? " — " + string.Join(" ", resp.Advertencias) : "";
             MensajeText.Text = $"✔ {f.Folio} → factura {resp.Factura.Serie}-{resp.Factura.Folio} {resp.Factura.Estado}{aviso}";
         }
-        await RefrescarAsync();
     }
 
     private async void OnDescartar(object sender, RoutedEventArgs e)
     {
         var f = Seleccion; if (f == null) return;
         var (resp, error) = await ApiClient.Instancia.DescartarPrefacturaAsync(f.P.Id);
-        MensajeText.Text = error != null ? $"❌ {error}" : $"✔ {resp!.Folio} descartada";
         await RefrescarAsync();
+        MensajeText.Text = error != null ? $"❌ {error}" : $"✔ {resp!.Folio} descartada";
     }
 
     /// <summary>

@@ -3,9 +3,9 @@
  * the CFDIs it received in a date range, follows those requests, and acts on received invoices one
  * row at a time. RefrescarAsync is the central reload: it reads the automatic-check settings,
  * reloads the companies while keeping the earlier choice, repaints the e.firma status, then fills
- * the request grid and the invoice grid. Most actions end by calling it or CargarRecibidasAsync.
- * All server work goes through the shared ApiClient.Instancia, and results or errors are shown in
- * MensajeText.
+ * the request grid and the invoice grid. Most actions call it or CargarRecibidasAsync before they
+ * write their outcome. All server work goes through the shared ApiClient.Instancia, and results or
+ * errors are shown in MensajeText.
  */
 using System.IO;
 using System.Windows;
@@ -231,21 +231,20 @@ public partial class RecibidasView : UserControl
             return;
         }
         // The button stays disabled during the call so it cannot be clicked twice. The finally
-        // block re-enables it, and the refresh then resets it through PintarFiel to match the
-        // e.firma.
+        // block resets it through PintarFiel to match the e.firma.
         SolicitarBtn.IsEnabled = false;
         MensajeText.Text = "Solicitando al SAT los recibidos de " + emisor.Rfc + "…";
         try
         {
             var (solicitud, error) = await ApiClient.Instancia.CrearSolicitudDescargaAsync(desde, hasta, emisor.Id);
+            // Runs even after an error, so the request grid shows the current list.
+            await RefrescarAsync();
             MensajeText.Text = error != null ? "❌ " + error
                 : $"✔ Solicitud aceptada por el SAT ({solicitud!.IdSolicitudSat}). " +
                   "Los paquetes tardan unos minutos; el sistema los descarga solo.";
         }
         catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; }
-        finally { SolicitarBtn.IsEnabled = true; }
-        // Runs even after an error, so the request grid shows the current list.
-        await RefrescarAsync();
+        finally { PintarFiel(); }
     }
 
     private async void OnVerificar(object sender, RoutedEventArgs e)
@@ -258,11 +257,11 @@ public partial class RecibidasView : UserControl
         }
         MensajeText.Text = "Preguntando al SAT…";
         var (solicitud, error) = await ApiClient.Instancia.VerificarSolicitudDescargaAsync(fila.S.Id);
+        await RefrescarAsync();
         // The saved count is appended only when the state is "Terminada".
         MensajeText.Text = error != null ? "❌ " + error
             : $"Estado: {solicitud!.Estado}" +
               (solicitud.Estado == "Terminada" ? $" — {solicitud.FacturasGuardadas} CFDIs guardados" : "");
-        await RefrescarAsync();
     }
 
     private async void OnGuardarXml(object sender, RoutedEventArgs e)
@@ -282,10 +281,10 @@ public partial class RecibidasView : UserControl
         if (RecibidasGrid.SelectedItem is not RecibidaFila fila) return;
         MensajeText.Text = "Consultando al SAT…";
         var (estado, error) = await ApiClient.Instancia.VerificarSatRecibidaAsync(fila.F.Id);
+        await RefrescarAsync();
         MensajeText.Text = error != null
             ? "❌ " + error
             : $"SAT sobre {fila.EmisorRfc} {fila.Total:C2}: {estado!.Estado}";
-        await RefrescarAsync();
     }
 
     private async void OnMarcarPagada(object sender, RoutedEventArgs e)
@@ -296,12 +295,12 @@ public partial class RecibidasView : UserControl
             fila.F.FechaPagoUtc?.ToLocalTime() ?? fila.Fecha) { Owner = Window.GetWindow(this) };
         if (dialogo.ShowDialog() != true) return;
         var ok = await ApiClient.Instancia.MarcarPagadaRecibidaAsync(fila.F.Id, dialogo.Fecha);
+        // Only the invoice list reloads; the requests and settings stay as they are.
+        await CargarRecibidasAsync();
         // The dialog may return no date. That clears the payment date, and the message says the
         // expense counts in its month of issue.
         MensajeText.Text = !ok ? "❌ No se pudo guardar la fecha de pago"
             : dialogo.Fecha is { } d ? $"✔ Pagada el {d:yyyy-MM-dd}" : "✔ Sin fecha de pago: cuenta en su mes de emisión";
-        // Only the invoice list reloads; the requests and settings stay as they are.
-        await CargarRecibidasAsync();
     }
 
     private async void OnCambiarDeducible(object sender, RoutedEventArgs e)
@@ -310,9 +309,9 @@ public partial class RecibidasView : UserControl
         // Sends the opposite of the row's flag. The message reads the row's old value, so a row
         // that was deductible reports "NO deducible".
         var ok = await ApiClient.Instancia.MarcarDeducibleRecibidaAsync(fila.F.Id, !fila.F.Deducible);
+        await CargarRecibidasAsync();
         MensajeText.Text = ok ? fila.F.Deducible ? "✔ Marcada NO deducible" : "✔ Marcada deducible"
             : "❌ No se pudo cambiar";
-        await CargarRecibidasAsync();
     }
 
     /// <summary>Fila de la solicitud de descarga.</summary>

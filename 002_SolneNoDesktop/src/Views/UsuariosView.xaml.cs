@@ -1,7 +1,7 @@
 /*
  * Lists users in a grid, wrapping each record in Fila for display, and runs actions on the
- * selected row: create, reset password and toggle activation. Each action calls the API, writes
- * either a success text or the error to the message line, then reloads the whole list. Reset and
+ * selected row: create, reset password and toggle activation. Each action calls the API, reloads
+ * the whole list, then writes either a success text or the error to the message line. Reset and
  * Activate follow the selection, and the account column and account list apply only when EsCasa is
  * true.
  */
@@ -62,12 +62,12 @@ public partial class UsuariosView : UserControl
         if (dialogo.ShowDialog() != true) return;
 
         var (u, error) = await ApiClient.Instancia.CrearUsuarioAsync(dialogo.Resultado!);
+        await RefrescarAsync();
         // The temporary password shown is the one from the dialog's request, not one returned by
         // the server.
         MensajeText.Text = error is null
             ? $"✔ Usuario {u!.Email} creado ({u.Rol}{(u.CuentaNombre is null ? "" : ", cuenta " + u.CuentaNombre)}); contraseña temporal: {dialogo.Resultado!.PasswordTemporal}"
             : "❌ " + error;
-        await RefrescarAsync();
     }
 
     private async void OnReset(object sender, RoutedEventArgs e)
@@ -75,10 +75,10 @@ public partial class UsuariosView : UserControl
         if (Seleccion is not { } fila) return;
         // Here the temporary password comes from the server response.
         var (resp, error) = await ApiClient.Instancia.ResetPasswordUsuarioAsync(fila.U.Id);
+        await RefrescarAsync();
         MensajeText.Text = error is null
             ? $"✔ Contraseña temporal de {fila.Email}: {resp!.PasswordTemporal}  (díctasela; deberá cambiarla al entrar)"
             : "❌ " + error;
-        await RefrescarAsync();
     }
 
     private async void OnCambiarActivo(object sender, RoutedEventArgs e)
@@ -87,8 +87,8 @@ public partial class UsuariosView : UserControl
         // Sends the opposite of the row's loaded Activo value, so a stale row would send a stale
         // toggle; the list reloads after every outcome.
         var (u, error) = await ApiClient.Instancia.CambiarActivoUsuarioAsync(fila.U.Id, !fila.U.Activo);
-        MensajeText.Text = error is null ? $"✔ {u!.Email} → {(u.Activo ? "Activo" : "Desactivado")}" : "❌ " + error;
         await RefrescarAsync();
+        MensajeText.Text = error is null ? $"✔ {u!.Email} → {(u.Activo ? "Activo" : "Desactivado")}" : "❌ " + error;
     }
 
     /// <summary>Fila plana para la grilla.</summary>
