@@ -1,5 +1,5 @@
 /*
- * Drives the invoice-entry tab. On first load it fetches the issuing companies and the small SAT
+ * Drives the invoice-entry tab. Each load fetches the issuing companies; the first also the SAT
  * catalogues. The user then fills the receptor and a list of concept lines, held in an observable
  * collection bound to the grid. Four text boxes feed debounced server searches whose results open
  * in popups, and picking a result fills the related fields with their TextChanged handlers
@@ -196,22 +196,24 @@ public partial class EmitirView : UserControl
             await BuscarFrecuente();
         };
 
-        // Loaded can fire again whenever the control re-enters the visual tree; the flag checked
-        // inside the method keeps the catalogues from being fetched twice.
+        // Loaded fires again each time the tab is shown: companies are read again, while the flag
+        // checked inside the method keeps the catalogues from being fetched twice.
         Loaded += async (_, _) => await CargarCatalogosChicos();
     }
 
     private async Task CargarCatalogosChicos()
     {
-        if (_catalogosListos) return;
         try
         {
             var api = ApiClient.Instancia;
             // Only active companies with a CSD are offered; if none qualify, nothing is selected
             // and ConstruirRequest blocks emission with a message.
             var empresas = (await api.ListarEmisoresAsync()).Where(x => x.Activa && x.TieneCsd).ToList();
+            // The chosen company stays while it is still offered, otherwise the first one.
+            var seleccionada = (EmpresaCombo.SelectedItem as EmisorResumen)?.Id;
             EmpresaCombo.ItemsSource = empresas;
-            EmpresaCombo.SelectedIndex = empresas.Count > 0 ? 0 : -1;
+            EmpresaCombo.SelectedItem = empresas.FirstOrDefault(x => x.Id == seleccionada) ?? empresas.FirstOrDefault();
+            if (_catalogosListos) return;
 
             // Each small catalogue is requested with up to 300 entries in a single call.
             _regimenes = await api.BuscarCatalogoAsync("regimenes", top: 300);

@@ -1,5 +1,5 @@
 /*
- * Drives the screen's tax summary. On load it fills the issuer list from the API client, the year
+ * Drives the screen's tax summary. Each load fills the issuer list from the API client, the year
  * list with the current and two previous years, and a month list for the supplier VAT export.
  * Calculating fetches one issuer-year summary and spreads it across the text blocks, the cards,
  * the limit bar and the warning list. The issuer RFC and year of the last successful calculation
@@ -19,11 +19,6 @@ namespace SolneNo.Desktop.Views;
 public partial class FiscalView : UserControl
 {
     /// <summary>
-    /// Set only after a successful fetch, so a failed load is retried on the next Loaded event;
-    /// once set, the list is never refreshed.
-    /// </summary>
-    private bool _emisoresCargados;
-    /// <summary>
     /// Holds the RFC of the last successful calculation, and `_anio` holds its year; the exports
     /// use these even if the combos changed since, and `_rfc` stays null until then.
     /// </summary>
@@ -41,24 +36,24 @@ public partial class FiscalView : UserControl
         // Preselects the current month, since the index is the month minus one: March gives index
         // 2.
         MesDiotCombo.SelectedIndex = Math.Max(0, hoy.Month - 1);
-        // Loaded can fire again when the control is reattached, which is why the loader checks its
-        // flag first.
+        // Loaded fires again each time the tab is shown, so a company added meanwhile is listed.
         Loaded += async (_, _) => await CargarEmisoresAsync();
     }
 
     private async Task CargarEmisoresAsync()
     {
-        if (_emisoresCargados) return;
         try
         {
             var lista = await ApiClient.Instancia.ListarEmisoresAsync();
             // Each entry starts with the RFC followed by a space, and OnGenerar recovers the RFC
             // by splitting on that space, so the RFC must stay first in this format.
-            EmpresaCombo.ItemsSource = lista.Select(e => $"{e.Rfc} — {e.Nombre} ({e.RegimenFiscal})").ToList();
-            if (EmpresaCombo.Items.Count > 0) EmpresaCombo.SelectedIndex = 0;
-            _emisoresCargados = true;
+            var opciones = lista.Select(e => $"{e.Rfc} — {e.Nombre} ({e.RegimenFiscal})").ToList();
+            // The chosen entry stays while it is still listed, otherwise the first one.
+            var antes = EmpresaCombo.SelectedItem as string;
+            EmpresaCombo.ItemsSource = opciones;
+            EmpresaCombo.SelectedItem = opciones.FirstOrDefault(o => o == antes) ?? opciones.FirstOrDefault();
         }
-        catch { /* queda vacío */ }
+        catch { /* queda la lista anterior */ }
     }
 
     /// <summary>

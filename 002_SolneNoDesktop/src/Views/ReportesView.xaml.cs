@@ -1,6 +1,6 @@
 /*
- * Builds income reports from a date range and an optional company filter. When the view loads, it
- * fills the company combo once from ListarEmisoresAsync, with an all-companies entry first.
+ * Builds income reports from a date range and an optional company filter. Each time the view loads,
+ * it fills the company combo from ListarEmisoresAsync, with an all-companies entry first.
  * Parametros reads the pickers and the combo; it reports a bad range and returns null. OnGenerar
  * and OnExcel both start from Parametros, so each uses the values on screen at the moment of the
  * click. OnGenerar fetches the summary and the by-client and by-month breakdowns and fills the
@@ -26,11 +26,6 @@ public partial class ReportesView : UserControl
     /// Formats currency amounts through "C2" using the es-MX culture.
     /// </summary>
     private static readonly CultureInfo MX = new("es-MX");
-    /// <summary>
-    /// Set only after a successful load, so a failed load is tried again the next time Loaded
-    /// fires.
-    /// </summary>
-    private bool _emisoresCargados;
 
     public ReportesView()
     {
@@ -47,15 +42,15 @@ public partial class ReportesView : UserControl
 
     private async Task CargarEmisoresAsync()
     {
-        if (_emisoresCargados) return;
         try
         {
             var emisores = await ApiClient.Instancia.ListarEmisoresAsync();
             var opciones = new List<string> { "Todas las empresas" };
             opciones.AddRange(emisores.Select(e => $"{e.Rfc} — {e.Nombre}"));
+            // The chosen entry stays while it is still listed, otherwise "Todas las empresas".
+            var antes = EmpresaCombo.SelectedItem as string;
             EmpresaCombo.ItemsSource = opciones;
-            EmpresaCombo.SelectedIndex = 0;
-            _emisoresCargados = true;
+            EmpresaCombo.SelectedItem = opciones.FirstOrDefault(o => o == antes) ?? opciones[0];
         }
         catch
         {
