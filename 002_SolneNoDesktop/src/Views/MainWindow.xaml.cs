@@ -2,7 +2,8 @@
  * Main window after sign-in: one tab per view. Showing a tab reloads the views whose constructor
  * loads nothing (their RefrescarAsync); the others load themselves on Loaded. Usuarios shows only
  * to admins and Cuentas only to the house account. Historial's substitution lands in Emitir, and
- * the header buttons open the stamp balance, the stamping configuration and the password change.
+ * the header buttons open the stamp balance, the stamping configuration (shown only to admins)
+ * and the password change.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -17,7 +18,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         var api = ApiClient.Instancia;
         SesionText.Text = $"{api.Usuario} · {api.Rol} · {api.CuentaNombre}";
-        UsuariosTab.Visibility = api.EsAdmin ? Visibility.Visible : Visibility.Collapsed;
+        UsuariosTab.Visibility = ConfigTimbradoBtn.Visibility = api.EsAdmin ? Visibility.Visible : Visibility.Collapsed;
         CuentasTab.Visibility = api.EsCasa ? Visibility.Visible : Visibility.Collapsed;
 
         // SUSTITUIR en Historial: el borrador se corrige y se timbra en Emitir.
