@@ -152,6 +152,8 @@ public static class OperacionesRutas
             if (egreso is null) e = new(null, [errorEgreso!], []);
             else
             {
+                // Lo aplicado es el total del egreso: el IVA por centavos puede no llegar al monto pedido.
+                aplicacion.Monto = egreso.Total;
                 Relacionar(egreso, "07", uuidVenta);
                 e = await emision.SellarTimbrarYGuardarAsync(empresa, egreso, new FacturaEmitida { FacturaRelacionadaId = facturaVenta.Id });
             }
@@ -159,7 +161,7 @@ public static class OperacionesRutas
             await db.SaveChangesAsync();
             if (e.Factura is null)
                 return Respuestas.Errores([$"La venta {Emision.Etiqueta(facturaVenta)} se emitió, pero el egreso del anticipo no:", .. e.Errores]);
-            return Results.Ok(new AplicarAnticipoResponse(emision.Resumen(facturaVenta), emision.Resumen(e.Factura), saldo - req.MontoAAplicar,
+            return Results.Ok(new AplicarAnticipoResponse(emision.Resumen(facturaVenta), emision.Resumen(e.Factura), saldo - aplicacion.Monto,
                 [.. ingreso.Errores, .. e.Errores], [.. ingreso.Advertencias, .. e.Advertencias]));
         });
 
