@@ -181,6 +181,7 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
             factura.Serie = serie;
             factura.Folio = comprobante.Folio;
             factura.Moneda = comprobante.Moneda;
+            factura.TipoCambio = comprobante.TipoCambio;
             factura.MetodoPago = comprobante.MetodoPago;
             factura.SubTotal = comprobante.SubTotal;
             factura.Descuento = comprobante.Descuento ?? 0;

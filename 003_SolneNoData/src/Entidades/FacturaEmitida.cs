@@ -3,6 +3,8 @@
  * the invoice it relates to through FacturaRelacionadaId; MontoPago holds the amount a payment
  * receipt settles. Collection of PUE invoices is recorded in the *Cobro fields.
  */
+using Microsoft.EntityFrameworkCore;
+
 namespace SolneNo.Data.Entidades;
 
 /// <summary>CFDI emitido y su XML.</summary>
@@ -18,6 +20,8 @@ public class FacturaEmitida : IPorCuenta
     public string Serie { get; set; } = "";
     public string Folio { get; set; } = "";
     public string Moneda { get; set; } = "MXN";
+    /// <summary>TipoCambio del CFDI a pesos; null en MXN.</summary>
+    [Precision(18, 6)] public decimal? TipoCambio { get; set; }
     public string? MetodoPago { get; set; }
     public decimal SubTotal { get; set; }
     public decimal Descuento { get; set; }

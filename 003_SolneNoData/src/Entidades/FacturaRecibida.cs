@@ -2,6 +2,8 @@
  * A CFDI received by an account's company, downloaded from the SAT, with its XML and the figures
  * the reports, the DIOT and the deductions read.
  */
+using Microsoft.EntityFrameworkCore;
+
 namespace SolneNo.Data.Entidades;
 
 /// <summary>CFDI recibido y su XML.</summary>
@@ -21,6 +23,8 @@ public class FacturaRecibida : IPorCuenta
     public decimal IvaTrasladado { get; set; }
     public decimal IvaRetenido { get; set; }
     public string Moneda { get; set; } = "";
+    /// <summary>TipoCambio del CFDI a pesos; null en MXN.</summary>
+    [Precision(18, 6)] public decimal? TipoCambio { get; set; }
     public string MetodoPago { get; set; } = "";
     public string? FormaPago { get; set; }
     public string UsoCfdi { get; set; } = "";

@@ -151,7 +151,7 @@ public static class RecibidasRutas
             SubTotal = x.SubTotal, Total = x.Total,
             IvaTrasladado = x.Impuestos?.Traslados.Where(t => t.Impuesto == "002").Sum(t => t.Importe ?? 0m) ?? 0m,
             IvaRetenido = x.Impuestos?.Retenciones.Where(r => r.Impuesto == "002").Sum(r => r.Importe) ?? 0m,
-            Moneda = x.Moneda, MetodoPago = x.MetodoPago ?? "", FormaPago = x.FormaPago, UsoCfdi = x.Receptor.UsoCfdi,
+            Moneda = x.Moneda, TipoCambio = x.TipoCambio, MetodoPago = x.MetodoPago ?? "", FormaPago = x.FormaPago, UsoCfdi = x.Receptor.UsoCfdi,
             PrimerConcepto = x.Conceptos.FirstOrDefault()?.Descripcion ?? "",
             EstadoSat = "Vigente", Xml = c.Xml,
         };

@@ -88,8 +88,8 @@ public static class ReportesRutas
             var gastos = Gastos(await db.FacturasRecibidas.Where(x => x.ReceptorRfc == emisorRfc && x.Deducible).ToListAsync(), anio, mes);
             // Un renglón por proveedor; el RFC genérico extranjero es tercero extranjero (05), los demás nacionales (04).
             var renglones = gastos.GroupBy(x => x.EmisorRfc).Select(g => new DiotRenglon(g.Key, g.First().EmisorNombre,
-                g.Key == "XEXX010101000" ? "05" : "04", "85", g.Count(), g.Sum(x => x.SubTotal), g.Sum(x => x.IvaTrasladado),
-                g.Sum(x => x.IvaRetenido))).OrderBy(x => x.ProveedorRfc).ToList();
+                g.Key == "XEXX010101000" ? "05" : "04", "85", g.Count(), g.Sum(x => Pesos(x.SubTotal, x.TipoCambio)),
+                g.Sum(x => Pesos(x.IvaTrasladado, x.TipoCambio)), g.Sum(x => Pesos(x.IvaRetenido, x.TipoCambio)))).OrderBy(x => x.ProveedorRfc).ToList();
             return Excel($"DIOT_{emisorRfc}_{anio}-{mes:00}.xlsx", new Dictionary<string, object> { ["DIOT"] = renglones });
         });
     }
@@ -114,10 +114,11 @@ public static class ReportesRutas
     {
         var ingresos = lista.Where(x => x.Tipo == "I" && x.Estado != EstadoFactura.Cancelada).ToList();
         var notas = lista.Where(x => x.Tipo == "E" && x.Estado != EstadoFactura.Cancelada).ToList();
+        decimal Suma(List<FacturaEmitida> l, Func<FacturaEmitida, decimal> importe) => l.Sum(x => Pesos(importe(x), x.TipoCambio));
         return new ReporteResumen(desde.Date, hasta.Date, ingresos.Count, notas.Count, lista.Count(x => x.Estado == EstadoFactura.Cancelada),
-            ingresos.Sum(x => x.SubTotal), ingresos.Sum(x => x.Descuento), ingresos.Sum(x => x.ImpuestosTrasladados),
-            ingresos.Sum(x => x.ImpuestosRetenidos), ingresos.Sum(x => x.Total), notas.Sum(x => x.Total),
-            ingresos.Sum(x => x.Total) - notas.Sum(x => x.Total));
+            Suma(ingresos, x => x.SubTotal), Suma(ingresos, x => x.Descuento), Suma(ingresos, x => x.ImpuestosTrasladados),
+            Suma(ingresos, x => x.ImpuestosRetenidos), Suma(ingresos, x => x.Total), Suma(notas, x => x.Total),
+            Suma(ingresos, x => x.Total) - Suma(notas, x => x.Total));
     }
 
     private static List<ReporteRenglon> PorCliente(List<FacturaEmitida> lista) =>
@@ -130,10 +131,14 @@ public static class ReportesRutas
     private static List<ReporteRenglon> Renglones(List<FacturaEmitida> lista, Func<FacturaEmitida, string> clave,
         Func<IGrouping<string, FacturaEmitida>, string> concepto) =>
         lista.Where(x => x.Estado != EstadoFactura.Cancelada).GroupBy(clave).OrderBy(g => g.Key).Select(g => new ReporteRenglon(concepto(g),
-            g.Count(x => x.Tipo == "I"), g.Count(x => x.Tipo == "E"), g.Sum(x => Signo(x) * x.SubTotal),
-            g.Sum(x => Signo(x) * x.ImpuestosTrasladados), g.Sum(x => Signo(x) * x.ImpuestosRetenidos), g.Sum(x => Signo(x) * x.Total))).ToList();
+            g.Count(x => x.Tipo == "I"), g.Count(x => x.Tipo == "E"), g.Sum(x => Signo(x, x.SubTotal)),
+            g.Sum(x => Signo(x, x.ImpuestosTrasladados)), g.Sum(x => Signo(x, x.ImpuestosRetenidos)), g.Sum(x => Signo(x, x.Total)))).ToList();
 
-    private static decimal Signo(FacturaEmitida x) => x.Tipo == "E" ? -1m : 1m;
+    /// <summary>Un importe del CFDI en pesos: las notas de crédito en negativo.</summary>
+    private static decimal Signo(FacturaEmitida x, decimal importe) => (x.Tipo == "E" ? -1m : 1m) * Pesos(importe, x.TipoCambio);
+
+    /// <summary>Un importe en pesos por el TipoCambio de su CFDI (sin él, MXN), a centavos.</summary>
+    private static decimal Pesos(decimal importe, decimal? tipoCambio) => Math.Round(importe * (tipoCambio ?? 1m), 2, MidpointRounding.AwayFromZero);
 
     /// <summary>Recibidos deducibles del mes: cuentan en su mes de pago, o de emisión si no tienen fecha de pago.</summary>
     private static List<FacturaRecibida> Gastos(List<FacturaRecibida> recibidas, int anio, int mes) =>
@@ -180,7 +185,7 @@ public static class ReportesRutas
             var ingreso = Suma(x => x.SubTotal - x.Descuento);
             var retencionIsr = Suma(x => x.RetenidoIsr);
             var gastos = Gastos(recibidas, anio, mes);
-            var deducciones = gastos.Sum(x => x.SubTotal);
+            var deducciones = gastos.Sum(x => Pesos(x.SubTotal, x.TipoCambio));
             ingresoAcumulado += ingreso;
             deduccionesAcumuladas += deducciones;
             retencionAcumulada += retencionIsr;
@@ -205,7 +210,7 @@ public static class ReportesRutas
 
             var ivaCobrado = Suma(x => x.ImpuestosTrasladados);
             var ivaRetenido = Suma(x => x.RetenidoIva);
-            var ivaAcreditable = gastos.Sum(x => x.IvaTrasladado);
+            var ivaAcreditable = gastos.Sum(x => Pesos(x.IvaTrasladado, x.TipoCambio));
             var iva = ivaCobrado - ivaRetenido - ivaAcreditable;
             // El pago del mes vence el día 17 del mes siguiente.
             var limite = new DateTime(anio, mes, 17).AddMonths(1);

@@ -104,15 +104,16 @@ public sealed class RecibidasTests(ServidorApi servidor)
         return (await api.ListarRecibidasAsync(receptorRfc: e.Rfc))!;
     }
 
-    /// <summary>Deja en la carpeta del SAT simulado un CFDI timbrado con IVA 16 % (y retención de IVA).</summary>
-    internal static string Cfdi(ServidorApi servidor, string proveedor, string receptor, DateTime fecha, decimal subTotal, decimal ivaRetenido = 0)
+    /// <summary>Deja en la carpeta del SAT simulado un CFDI timbrado con IVA 16 % (y retención de IVA), en MXN o en la moneda dada.</summary>
+    internal static string Cfdi(ServidorApi servidor, string proveedor, string receptor, DateTime fecha, decimal subTotal, decimal ivaRetenido = 0,
+        string moneda = "MXN", decimal tipoCambio = 1)
     {
         var iva = subTotal * 0.16m;
         var retenciones = ivaRetenido > 0
             ? $"""<cfdi:Retenciones><cfdi:Retencion Impuesto="002" Importe="{ivaRetenido}"/></cfdi:Retenciones>""" : "";
         var ruta = Path.Combine(servidor.CarpetaRecibidas, Guid.NewGuid() + ".xml");
         File.WriteAllText(ruta, string.Create(CultureInfo.InvariantCulture, $"""
-            <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" Version="4.0" Fecha="{fecha:yyyy-MM-ddTHH:mm:ss}" SubTotal="{subTotal}" Moneda="MXN" Total="{subTotal + iva - ivaRetenido}" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" FormaPago="03" LugarExpedicion="01000">
+            <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" Version="4.0" Fecha="{fecha:yyyy-MM-ddTHH:mm:ss}" SubTotal="{subTotal}" Moneda="{moneda}" TipoCambio="{tipoCambio}" Total="{subTotal + iva - ivaRetenido}" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" FormaPago="03" LugarExpedicion="01000">
               <cfdi:Emisor Rfc="{proveedor}" Nombre="PROVEEDOR {proveedor}" RegimenFiscal="601"/>
               <cfdi:Receptor Rfc="{receptor}" Nombre="RECEPTOR" DomicilioFiscalReceptor="01000" RegimenFiscalReceptor="601" UsoCFDI="G03"/>
               <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="14111500" Cantidad="1" ClaveUnidad="H87" Descripcion="Papelería" ValorUnitario="{subTotal}" Importe="{subTotal}" ObjetoImp="02"/></cfdi:Conceptos>

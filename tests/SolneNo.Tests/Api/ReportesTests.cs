@@ -1,7 +1,7 @@
 /*
  * Reportes y resúmenes fiscales por el ApiClient del escritorio, como ReportesView y FiscalView:
  * el reporte de un periodo con factura, nota de crédito y cancelada, el año RESICO de una persona
- * física 626 y la DIOT del mes leída de vuelta con MiniExcel.
+ * física 626, la DIOT del mes leída de vuelta con MiniExcel y los importes en otra moneda contados en pesos.
  */
 using MiniExcelLibs;
 using SolneNo.Desktop.Servicios;
@@ -77,12 +77,34 @@ public sealed class ReportesTests(ServidorApi servidor)
         Assert.Equal([("PRO040404DD4", "04", 2, 1500m, 240m, 106.67m), ("PRO050505EE5", "04", 1, 200m, 32m, 0m)], filas);
     }
 
+    [Fact]
+    public async Task ReporteDiotYDeduccionesCuentanOtraMonedaEnPesos()
+    {
+        var e = await EmpresaConCsd("USD010101AA1", "601");
+        await Emitir(e, 10000m);
+        await Emitir(e, 1000m, tipoCambioUsd: 17.50m);
+        var r = (await Api.ReporteResumenAsync(Hoy, Hoy, e.Rfc))!;
+        Assert.Equal((27500m, 4400m, 31900m), (r.SubTotal, r.ImpuestosTrasladados, r.TotalIngresos));
+        Assert.Equal(31900m, Assert.Single((await Api.ReportePorClienteAsync(Hoy, Hoy, e.Rfc))!).Total);
+
+        // Del lado recibido: 100 + 16 USD a 17.50 son 1,750 + 280 pesos.
+        var g = await RecibidasTests.EmpresaConFiel(Api, "PEUS800101AB1", "612");
+        RecibidasTests.Cfdi(servidor, "PRO070707GG7", g.Rfc, Hoy, 100m, moneda: "USD", tipoCambio: 17.50m);
+        await RecibidasTests.Descargar(Api, g, Hoy, Hoy);
+        var diot = Assert.Single(MiniExcel.Query(new MemoryStream(await Api.FiscalDiotExcelAsync(g.Rfc, Hoy.Year, Hoy.Month)), useHeaderRow: true)
+            .Cast<IDictionary<string, object>>());
+        Assert.Equal((1750m, 280m), (Convert.ToDecimal(diot["Base"]), Convert.ToDecimal(diot["IvaAcreditable"])));
+        var a = (await Api.FiscalResicoAnualAsync(g.Rfc, Hoy.Year))!;
+        Assert.Equal((1750m, 280m), (a.DeduccionesAcumuladas, a.IvaAcreditableAcumulado));
+    }
+
     private async Task<EmisorResumen> EmpresaConCsd(string rfc, string regimen) => (await servidor.EmpresaConCsd(rfc, regimen)).Empresa;
 
-    private async Task<FacturaResumen> Emitir(EmisorResumen e, decimal valor, string metodo = "PUE")
+    private async Task<FacturaResumen> Emitir(EmisorResumen e, decimal valor, string metodo = "PUE", decimal? tipoCambioUsd = null)
     {
         var (r, error) = await Api.EmitirAsync(new EmitirFacturaRequest("A", metodo == "PUE" ? "03" : "99", metodo,
-            new ReceptorRequest("CLI010101AA1", "CLIENTE", "01000", "601", "G03"), [new ConceptoRequest("80101500", 1, "E48", "Asesoría", valor)], e.Id));
+            new ReceptorRequest("CLI010101AA1", "CLIENTE", "01000", "601", "G03"), [new ConceptoRequest("80101500", 1, "E48", "Asesoría", valor)], e.Id,
+            tipoCambioUsd is null ? "MXN" : "USD", tipoCambioUsd));
         Assert.Null(error);
         return r!.Factura;
     }
