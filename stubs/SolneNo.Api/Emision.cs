@@ -251,18 +251,20 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
 
     public FacturaResumen Resumen(FacturaEmitida factura) => Resumenes([factura])[0];
 
-    /// <summary>Resúmenes de varias facturas con una sola consulta de sus pagos.</summary>
+    /// <summary>Resúmenes de varias facturas con una sola consulta de sus pagos y notas de crédito.</summary>
     public List<FacturaResumen> Resumenes(IReadOnlyList<FacturaEmitida> facturas)
     {
         var ppd = facturas.Where(f => f.MetodoPago == "PPD").Select(f => (Guid?)f.Id).ToList();
+        // Las notas de crédito no canceladas restan como en el saldo (OperacionesRutas.SaldoAsync).
         var pagos = ppd.Count == 0 ? new Dictionary<Guid, decimal>() : db.FacturasEmitidas
-            .Where(p => p.Tipo == "P" && (p.Estado == EstadoFactura.Timbrada || p.Estado == EstadoFactura.CancelacionRechazada) && ppd.Contains(p.FacturaRelacionadaId))
-            .Select(p => new { p.FacturaRelacionadaId, p.MontoPago }).AsEnumerable()
-            .GroupBy(p => p.FacturaRelacionadaId!.Value).ToDictionary(g => g.Key, g => g.Sum(p => p.MontoPago ?? 0));
+            .Where(p => (p.Tipo == "P" && (p.Estado == EstadoFactura.Timbrada || p.Estado == EstadoFactura.CancelacionRechazada)
+                         || p.Tipo == "E" && p.Estado != EstadoFactura.Cancelada) && ppd.Contains(p.FacturaRelacionadaId))
+            .Select(p => new { p.FacturaRelacionadaId, Monto = p.Tipo == "P" ? p.MontoPago ?? 0 : p.Total }).AsEnumerable()
+            .GroupBy(p => p.FacturaRelacionadaId!.Value).ToDictionary(g => g.Key, g => g.Sum(p => p.Monto));
         return facturas.Select(f => Resumen(f, pagos.GetValueOrDefault(f.Id))).ToList();
     }
 
-    /// <summary>El resumen con lo ya pagado (complementos de pago vigentes) de una factura PPD.</summary>
+    /// <summary>El resumen con lo ya pagado (complementos de pago vigentes y notas de crédito) de una factura PPD.</summary>
     public static FacturaResumen Resumen(FacturaEmitida f, decimal pagado)
     {
         var (cobranza, alerta) = Cobranza(f, pagado, DateTime.Now);
@@ -273,8 +275,8 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
     }
 
     /// <summary>
-    /// Cobranza de una factura de ingreso vigente: PPD "Pagada" cuando los pagos cubren el total,
-    /// "Parcial, saldo …" con pagos menores; PUE "Cobrada dd/MM/yyyy" con su fecha de cobro; si no,
+    /// Cobranza de una factura de ingreso vigente: PPD "Pagada" cuando los pagos y notas de crédito
+    /// cubren el total, "Parcial, saldo …" con menos; PUE "Cobrada dd/MM/yyyy" con su fecha de cobro; si no,
     /// "Por cobrar". La alerta se prende cuando sigue sin cobrarse completa pasados
     /// <see cref="DiasAlertaCobranza"/> días. Otros tipos, selladas y canceladas: "—" sin alerta.
     /// </summary>

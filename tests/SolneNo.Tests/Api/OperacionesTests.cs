@@ -87,6 +87,16 @@ public sealed class OperacionesTests(ServidorApi servidor)
     }
 
     [Fact]
+    public async Task Ppd_con_nota_de_credito_y_pago_por_el_resto_queda_pagada()
+    {
+        var f = await Emitir(await EmpresaConCsd("PNC010101AA1"), "PPD");
+        Assert.Null((await Api.NotaCreditoAsync(f.Id, new NotaCreditoRequest(null, 580m, null, FormaPago: "03"))).Error);
+        Assert.Null((await Api.RegistrarPagoAsync(f.Id, new RegistrarPagoRequest(580m))).Error);
+
+        Assert.Equal("Pagada", (await Buscar(f.Id)).EstadoCobranza);
+    }
+
+    [Fact]
     public async Task Marca_cobrada_una_pue_que_no_lleva_complemento_de_pago()
     {
         var f = await Emitir(await EmpresaConCsd("COB010101AA1"));
