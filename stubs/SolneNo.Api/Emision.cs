@@ -202,8 +202,9 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
     /// <summary>
     /// Timbra una factura guardada y Sellada (también el reintento de POST /{id}/timbrar): manda su
     /// XML al PAC, lee el TFD y la deja Timbrada con su UUID y XML timbrado, con un movimiento
-    /// "Consumo" de 1 timbre. Devuelve las advertencias: vacía si quedó timbrada; si el PAC falló,
-    /// su motivo, y la factura sigue Sellada.
+    /// "Consumo" de 1 timbre; si sustituye a otra (relación 04), la cancela con
+    /// <see cref="CancelarSustituidaAsync"/>. Devuelve las advertencias: la de esa cancelación si quedó
+    /// timbrada; si el PAC falló, su motivo, y la factura sigue Sellada.
     /// </summary>
     public async Task<List<string>> TimbrarAsync(FacturaEmitida factura, CancellationToken ct = default)
     {
@@ -219,7 +220,24 @@ public sealed class Emision(FacturaDbContext db, ITimbradoProvider pac, Correo c
         factura.TimbradoSimulado = pac.SinValidezFiscal;
         db.MovimientosTimbres.Add(new MovimientoTimbres { Tipo = EmisoresRutas.Consumo, Cantidad = 1, Nota = $"{Etiqueta(factura)} {tfd.Uuid}" });
         await db.SaveChangesAsync(ct);
-        return [];
+        return await CancelarSustituidaAsync(factura, ct);
+    }
+
+    /// <summary>
+    /// La factura vigente que la recién timbrada sustituye (relación 04) se cancela con motivo 01 y el
+    /// UUID nuevo; si el PAC no la cancela, queda el folio para cancelarla a mano. Devuelve el aviso.
+    /// </summary>
+    private async Task<List<string>> CancelarSustituidaAsync(FacturaEmitida factura, CancellationToken ct)
+    {
+        var uuid = CfdiXmlSerializer.Deserializar(factura.Xml).CfdiRelacionados.FirstOrDefault(r => r.TipoRelacion == "04")?.Relacionados.FirstOrDefault()?.Uuid;
+        if (uuid is null || await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Uuid == uuid
+                && (f.Estado == EstadoFactura.Timbrada || f.Estado == EstadoFactura.CancelacionRechazada), ct) is not { } sustituida)
+            return [];
+        var c = await CancelarAsync(sustituida, "01", factura.Uuid, ct);
+        if (sustituida.Estado == EstadoFactura.Cancelada) return [$"{Etiqueta(sustituida)} quedó cancelada (motivo 01), sustituida por {factura.Uuid}."];
+        sustituida.FolioSustitucion = factura.Uuid;
+        await db.SaveChangesAsync(ct);
+        return [$"{Etiqueta(sustituida)} no se pudo cancelar ({c.Error}); cancélala con motivo 01 y folio {factura.Uuid}."];
     }
 
     /// <summary>

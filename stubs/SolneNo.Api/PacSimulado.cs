@@ -1,6 +1,7 @@
 /*
  * Stand-in del PAC (prestador de timbrado) para el web API de facturación: timbra SIN VALIDEZ
- * FISCAL. Revisa el sello del CFDI contra el certificado que trae el XML, agrega el
+ * FISCAL. Como un PAC, no timbra sin timbres (el saldo de TIMBRES: lo comprado menos lo consumido).
+ * Revisa el sello del CFDI contra el certificado que trae el XML, agrega el
  * tfd:TimbreFiscalDigital 1.1 (UUID nuevo, SelloSAT firmado sobre la cadena original del timbre con
  * una llave RSA propia creada al arrancar), cancela lo que timbró y responde su estatus SAT. Lo que
  * timbró lo lleva en las filas de FacturaEmitida (por UUID), así que sobrevive a un reinicio.
@@ -10,6 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
 using Microsoft.EntityFrameworkCore;
+using SolneNo.Api.Rutas;
 using SolneNo.Core.Cfdi;
 using SolneNo.Core.Timbrado;
 using SolneNo.Data;
@@ -35,9 +37,9 @@ public sealed class PacSimulado(IServiceScopeFactory scopes) : ITimbradoProvider
     /// <summary>
     /// Verifica el Sello sobre la cadena original (la del XSLT del SAT, que deja fuera Sello,
     /// Certificado y el TFD) con la llave pública del Certificado del XML y agrega el TFD en
-    /// cfdi:Complemento (lo crea antes de la Addenda si no existe).
+    /// cfdi:Complemento (lo crea antes de la Addenda si no existe). Con saldo de timbres en 0 (o menos) no timbra.
     /// </summary>
-    public Task<ResultadoTimbrado> TimbrarAsync(string xmlSellado, CancellationToken ct = default)
+    public async Task<ResultadoTimbrado> TimbrarAsync(string xmlSellado, CancellationToken ct = default)
     {
         var doc = new XmlDocument { PreserveWhitespace = true };
         string sello;
@@ -58,6 +60,11 @@ public sealed class PacSimulado(IServiceScopeFactory scopes) : ITimbradoProvider
             return Falla("El CFDI no se pudo leer: " + ex.Message);
         }
         if (TimbreFiscalDigital.Leer(doc) is not null) return Falla("El CFDI ya está timbrado.");
+        using (var scope = scopes.CreateScope())
+        {
+            var saldo = (await EmisoresRutas.Saldo(scope.ServiceProvider.GetRequiredService<FacturaDbContext>())).Saldo;
+            if (saldo <= 0) return Falla($"No quedan timbres (saldo {saldo}); un administrador registra los comprados en TIMBRES.");
+        }
 
         var tfd = new TimbreFiscalDigital("1.1", Guid.NewGuid().ToString().ToUpperInvariant(), DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
             RfcProvCertif, null, sello, NoCertificadoSat, "");
@@ -81,7 +88,7 @@ public sealed class PacSimulado(IServiceScopeFactory scopes) : ITimbradoProvider
         timbre.SetAttribute("NoCertificadoSAT", tfd.NoCertificadoSAT);
         timbre.SetAttribute("SelloSAT", tfd.SelloSAT);
         complemento.AppendChild(timbre);
-        return Task.FromResult(new ResultadoTimbrado(true, doc.OuterXml, tfd.Uuid, []));
+        return new ResultadoTimbrado(true, doc.OuterXml, tfd.Uuid, []);
     }
 
     /// <summary>
@@ -123,7 +130,7 @@ public sealed class PacSimulado(IServiceScopeFactory scopes) : ITimbradoProvider
         return await db.FacturasEmitidas.IgnoreQueryFilters().AsNoTracking().FirstOrDefaultAsync(f => f.Uuid == clave, ct);
     }
 
-    private static Task<ResultadoTimbrado> Falla(string error) => Task.FromResult(new ResultadoTimbrado(false, null, null, [error]));
+    private static ResultadoTimbrado Falla(string error) => new(false, null, null, [error]);
 
     public void Dispose() => _llave.Dispose();
 }

@@ -39,6 +39,12 @@ public sealed class Sesiones
         return _sesiones.TryGetValue(h["Bearer ".Length..], out var s) && s.ExpiraUtc > DateTime.UtcNow ? s : null;
     }
 
+    /// <summary>Cierra las sesiones abiertas que cumplen la condición (las de un usuario o una cuenta que se desactiva).</summary>
+    public void Cerrar(Func<Sesion, bool> cuales)
+    {
+        foreach (var s in _sesiones.Values.Where(cuales)) _sesiones.TryRemove(s.Token, out _);
+    }
+
     /// <summary>Sin sesión (login, registro) no hay filtro y lo nuevo va a la cuenta 1.</summary>
     public IAlcanceCuenta Alcance(HttpContext? ctx) => De(ctx) is { } s
         ? new AlcanceCuenta(s.EsCasa ? null : s.CuentaId, s.CuentaId, s.Email)

@@ -149,12 +149,13 @@ public static class AuthRutas
             return Results.Ok(Resumen(u, await db.Cuentas.ToDictionaryAsync(c => c.Id, c => c.Nombre)));
         });
 
-        usuarios.MapPost("/{id:int}/activo", async (int id, bool activo, FacturaDbContext db) =>
+        usuarios.MapPost("/{id:int}/activo", async (int id, bool activo, FacturaDbContext db, Sesiones sesiones) =>
         {
             var u = await db.Usuarios.FirstOrDefaultAsync(x => x.Id == id);
             if (u is null) return Respuestas.Error("Usuario no encontrado.", 404);
             u.Activo = activo;
             await db.SaveChangesAsync();
+            if (!activo) sesiones.Cerrar(s => s.UsuarioId == id);
             return Results.Ok(Resumen(u, await db.Cuentas.ToDictionaryAsync(c => c.Id, c => c.Nombre)));
         });
 
@@ -169,13 +170,15 @@ public static class AuthRutas
             return Results.Ok(new ResetPasswordResponse(temporal));
         });
 
-        var cuentas = app.MapGroup("/api/cuentas").ConSesion().SoloAdmin(casa: true);
+        var cuentas = app.MapGroup("/api/cuentas").ConSesion();
 
-        cuentas.MapGet("", async (FacturaDbContext db) =>
+        // Toda la cuenta Casa ve las cuentas (EMPRESAS y CUENTAS las listan); crear y activar, solo sus administradores.
+        cuentas.MapGet("", async (HttpContext ctx, FacturaDbContext db) =>
         {
+            if (!ctx.Sesion().EsCasa) return Respuestas.Error("Solo la cuenta Casa.", 403);
             var lista = await db.Cuentas.OrderBy(c => c.Id).ToListAsync();
             var conteos = await Conteos(db);
-            return lista.Select(c => ResumenCuenta(c, conteos));
+            return Results.Ok(lista.Select(c => ResumenCuenta(c, conteos)));
         });
 
         cuentas.MapPost("", async (CrearCuentaRequest req, FacturaDbContext db) =>
@@ -194,17 +197,19 @@ public static class AuthRutas
             });
             await db.SaveChangesAsync();
             return Results.Ok(ResumenCuenta(cuenta, await Conteos(db)));
-        });
+        }).SoloAdmin(casa: true);
 
-        cuentas.MapPost("/{id:int}/activo", async (int id, bool activa, FacturaDbContext db) =>
+        // Desactivar una cuenta (o un usuario) cierra las sesiones que tenía abiertas.
+        cuentas.MapPost("/{id:int}/activo", async (int id, bool activa, FacturaDbContext db, Sesiones sesiones) =>
         {
             var cuenta = await db.Cuentas.FirstOrDefaultAsync(x => x.Id == id);
             if (cuenta is null) return Respuestas.Error("Cuenta no encontrada.", 404);
             if (cuenta.EsCasa) return Respuestas.Error("La cuenta Casa no se desactiva.");
             cuenta.Activa = activa;
             await db.SaveChangesAsync();
+            if (!activa) sesiones.Cerrar(s => s.CuentaId == id);
             return Results.Ok(ResumenCuenta(cuenta, await Conteos(db)));
-        });
+        }).SoloAdmin(casa: true);
     }
 
     /// <summary>Cuerpo del login del escritorio: new { usuario, password }.</summary>

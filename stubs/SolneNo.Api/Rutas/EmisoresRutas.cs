@@ -128,8 +128,8 @@ public static class EmisoresRutas
             perfil.ProveedorActivo = req.ProveedorActivo;
             perfil.UrlBase = req.UrlBase;
             perfil.Usuario = req.Usuario;
-            // Sin contraseña se conserva la guardada.
-            perfil.PasswordCifrada = string.IsNullOrEmpty(req.Password) ? c.PasswordCifrada : cifrado.Protect(req.Password);
+            // Sin contraseña se conserva la guardada en el perfil.
+            perfil.PasswordCifrada = string.IsNullOrEmpty(req.Password) ? perfil.PasswordCifrada : cifrado.Protect(req.Password);
             perfil.ActualizadoUtc = DateTime.UtcNow;
             Cargar(c, perfil);
             await db.SaveChangesAsync();
@@ -240,8 +240,8 @@ public static class EmisoresRutas
         c.ActualizadoUtc, c.AmbienteActivo,
         await db.PerfilesTimbrado.AnyAsync(p => p.Ambiente == Pruebas), await db.PerfilesTimbrado.AnyAsync(p => p.Ambiente == Produccion));
 
-    /// <summary>Saldo = comprado − consumido; Alerta cuando llega al umbral.</summary>
-    private static async Task<TimbresResumen> Saldo(FacturaDbContext db)
+    /// <summary>Saldo = comprado − consumido (con el que PacSimulado timbra o no); Alerta cuando llega al umbral.</summary>
+    internal static async Task<TimbresResumen> Saldo(FacturaDbContext db)
     {
         var comprados = await db.MovimientosTimbres.Where(m => m.Tipo == Compra).SumAsync(m => m.Cantidad);
         var consumidos = await db.MovimientosTimbres.Where(m => m.Tipo == Consumo).SumAsync(m => m.Cantidad);

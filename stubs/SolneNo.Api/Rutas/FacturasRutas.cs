@@ -56,25 +56,17 @@ public static class FacturasRutas
                 sustituida = await db.FacturasEmitidas.FirstOrDefaultAsync(f => f.Id == idSustituida);
                 if (sustituida?.Uuid is null) return Respuestas.Error("La factura a sustituir no existe o no está timbrada.");
             }
-            // La sustitución relaciona el CFDI anterior con el tipo 04.
+            // La sustitución relaciona el CFDI anterior con el tipo 04; la de una factura global conserva su InformacionGlobal.
             if (sustituida is not null)
-                comprobante.CfdiRelacionados.Add(new CfdiRelacionados { TipoRelacion = "04", Relacionados = [new CfdiRelacionado { Uuid = sustituida.Uuid! }] });
-
-            var r = await emision.SellarTimbrarYGuardarAsync(empresa!, comprobante, new FacturaEmitida { FacturaRelacionadaId = sustituida?.Id });
-            if (r.Factura is { Uuid: { } uuid } factura)
             {
-                // La anterior se cancela sola con motivo 01; si el PAC no la cancela, queda el folio para cancelarla a mano.
-                if (sustituida is { Estado: EstadoFactura.Timbrada or EstadoFactura.CancelacionRechazada })
-                {
-                    var c = await emision.CancelarAsync(sustituida, "01", uuid);
-                    if (sustituida.Estado == EstadoFactura.Cancelada)
-                        r.Advertencias.Add($"{Emision.Etiqueta(sustituida)} quedó cancelada (motivo 01), sustituida por {uuid}.");
-                    else
-                    {
-                        sustituida.FolioSustitucion = uuid;
-                        r.Advertencias.Add($"{Emision.Etiqueta(sustituida)} no se pudo cancelar ({c.Error}); cancélala con motivo 01 y folio {uuid}.");
-                    }
-                }
+                comprobante.CfdiRelacionados.Add(new CfdiRelacionados { TipoRelacion = "04", Relacionados = [new CfdiRelacionado { Uuid = sustituida.Uuid! }] });
+                comprobante.InformacionGlobal = CfdiXmlSerializer.Deserializar(sustituida.Xml).InformacionGlobal;
+            }
+
+            // Al timbrarse, Emision cancela la anterior (motivo 01).
+            var r = await emision.SellarTimbrarYGuardarAsync(empresa!, comprobante, new FacturaEmitida { FacturaRelacionadaId = sustituida?.Id });
+            if (r.Factura is { Uuid: not null } factura)
+            {
                 // Los conceptos frecuentes usados suben en la lista.
                 var descripciones = req.Conceptos.Select(c => c.Descripcion.Trim()).ToList();
                 foreach (var frecuente in await db.ConceptosFrecuentes.Where(c => c.CuentaId == factura.CuentaId && descripciones.Contains(c.Descripcion)).ToListAsync())

@@ -91,4 +91,28 @@ public sealed class AuthTests(ServidorApi servidor)
         Assert.All(await Api.ListarUsuariosAsync() ?? [], x => Assert.Equal(cuenta.Id, x.CuentaId));
         await Assert.ThrowsAsync<HttpRequestException>(() => Api.ListarCuentasAsync());
     }
+
+    [Fact]
+    public async Task Operador_de_la_casa_lista_las_cuentas_pero_no_las_crea()
+    {
+        await servidor.EntrarAdmin();
+        Assert.Null((await Api.CrearUsuarioAsync(new CrearUsuarioRequest("cajero@prueba.mx", "Cajero", "Operador", "Temporal.98"))).Error);
+        Assert.Null(await Api.LoginAsync("cajero@prueba.mx", "Temporal.98"));
+
+        Assert.Contains(await Api.ListarCuentasAsync() ?? [], c => c.EsCasa);
+        Assert.Contains("administradores", (await Api.CrearCuentaAsync(new CrearCuentaRequest("Otra", "otra@prueba.mx", "Otra", "Temporal.77"))).Error);
+    }
+
+    [Fact]
+    public async Task Desactivar_un_usuario_cierra_su_sesion_abierta()
+    {
+        await servidor.EntrarAdmin();
+        var (u, _) = await Api.CrearUsuarioAsync(new CrearUsuarioRequest("baja@prueba.mx", "Admin de Baja", "Admin", "Temporal.97"));
+        Assert.Null(await Api.LoginAsync("baja@prueba.mx", "Temporal.97"));
+
+        // Se desactiva con su propia sesión: esa sesión ya no sirve, tampoco para lo de admin.
+        Assert.Null((await Api.CambiarActivoUsuarioAsync(u!.Id, false)).Error);
+        var ex = await Assert.ThrowsAsync<HttpRequestException>(() => Api.ListarUsuariosAsync());
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, ex.StatusCode);
+    }
 }

@@ -120,10 +120,10 @@ public sealed class EmisoresTests(ServidorApi servidor)
             .UseSqlite($"Data Source={Path.Combine(servidor.Carpeta, "solneno.db")}").Options))
             Assert.DoesNotContain("secreta", db.PerfilesTimbrado.Single(p => p.Ambiente == "Pruebas").PasswordCifrada);
 
-        // Sin contraseña conserva la guardada; Sandbox false guarda y activa el perfil de producción.
+        // Sin contraseña conserva la de su propio perfil (producción no tiene); Sandbox false guarda y activa el perfil de producción.
         var (prod, e2) = await Api.GuardarConfigTimbradoAsync(new ConfigTimbradoRequest("Simulado", "https://prod", "real", null!, false));
         Assert.Null(e2);
-        Assert.Equal(("Produccion", false, true, true), (prod!.AmbienteActivo, prod.Sandbox, prod.TienePassword, prod.TienePerfilPruebas));
+        Assert.Equal(("Produccion", false, false, true), (prod!.AmbienteActivo, prod.Sandbox, prod.TienePassword, prod.TienePerfilPruebas));
 
         var (vuelta, e3) = await Api.CambiarAmbienteTimbradoAsync("Pruebas");
         Assert.Null(e3);

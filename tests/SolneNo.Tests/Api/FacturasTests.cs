@@ -1,7 +1,8 @@
 /*
  * Parte 3 del stand-in del web API, por el ApiClient del escritorio: emisión (IVA y retención,
  * receptor extranjero, factura global), rechazo sin CSD o por esquema, historial con filtros,
- * XML y PDF, correo, estatus SAT, borrador de sustitución y sustitución.
+ * XML y PDF, correo, estatus SAT, borrador de sustitución y sustitución (también de una global),
+ * sin timbres y retimbrado.
  */
 using SolneNo.Core.Cfdi;
 using SolneNo.Desktop.Servicios;
@@ -152,5 +153,35 @@ public sealed class FacturasTests(ServidorApi servidor)
         (sat, _) = await Api.VerificarSatAsync(anterior.Id);
         Assert.Equal("Cancelado", sat!.Estado);
         Assert.Equal("Cancelado", (await Api.ListarFacturasAsync(q: anterior.Uuid))!.Single().EstadoSat);
+    }
+
+    [Fact]
+    public async Task Sustituir_una_factura_global_conserva_su_informacion_global()
+    {
+        var empresa = await EmpresaConCsd("SGL010101AB1");
+        var (global, _) = await Api.EmitirGlobalAsync(new EmitirFacturaGlobalRequest("01", DateTime.Today.ToString("MM"), DateTime.Today.Year, [new("T-9", 116m)], "G", "01", empresa.Id));
+
+        var nueva = await Emitir((await Api.BorradorSustitucionAsync(global!.Factura.Id))!);
+
+        Assert.Equivalent(CfdiXmlSerializer.Deserializar(global.Xml).InformacionGlobal, CfdiXmlSerializer.Deserializar(nueva.Xml).InformacionGlobal, strict: true);
+    }
+
+    [Fact]
+    public async Task Sin_timbres_queda_sellada_y_al_retimbrar_cancela_la_sustituida()
+    {
+        var empresa = await EmpresaConCsd("RET010101AB2");
+        var anterior = (await Emitir(Factura(empresa.Id, "RET020202BB5", Producto))).Factura;
+        var saldo = (await Api.ObtenerTimbresAsync())!.Saldo;
+        Assert.Null((await Api.RegistrarTimbresAsync(-saldo, "Agotar")).Item2);
+
+        var nueva = await Emitir(Factura(empresa.Id, "RET020202BB5", Servicio) with { SustituyeA = anterior.Id });
+        Assert.Equal("Sellada", nueva.Factura.Estado);
+        Assert.Contains("No quedan timbres", nueva.Advertencias.Single());
+
+        Assert.Null((await Api.RegistrarTimbresAsync(saldo, "Reponer")).Item2);
+        var (retimbrada, error) = await Api.ReintentarTimbradoAsync(nueva.Factura.Id);
+        Assert.Null(error);
+        var cancelada = (await Api.ListarFacturasAsync(q: anterior.Uuid))!.Single();
+        Assert.Equal(("Timbrada", "Cancelada", "01", retimbrada!.Factura.Uuid), (retimbrada.Factura.Estado, cancelada.Estado, cancelada.MotivoCancelacion, cancelada.FolioSustitucion));
     }
 }

@@ -51,6 +51,8 @@ public sealed class ServidorApi : IAsyncLifetime
         // El admin inicial debe cambiar su contraseña temporal antes de seguir.
         Assert.Null(await Api.LoginAsync(AdminEmail, "Temporal.1"));
         Assert.Null(await Api.CambiarPasswordAsync("Temporal.1", AdminPassword));
+        // Una base nueva no tiene timbres: sin ellos el PAC no timbra.
+        Assert.Null((await Api.RegistrarTimbresAsync(200, "Pruebas")).Item2);
     }
 
     /// <summary>Entra como el admin de la cuenta Casa.</summary>
