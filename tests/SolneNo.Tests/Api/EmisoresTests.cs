@@ -136,7 +136,7 @@ public sealed class EmisoresTests(ServidorApi servidor)
     {
         await servidor.EntrarAdmin();
         var antes = (await Api.ObtenerTimbresAsync())!;
-        var cantidad = Math.Max(10, 10 - antes.Saldo); // saldo >= 10 aunque otros timbren sin comprar
+        var cantidad = Math.Max(10, 10 - antes.Saldo); // saldo >= 10 con lo que hayan dejado las otras pruebas
         var (despues, error) = await Api.RegistrarTimbresAsync(cantidad, "Paquete");
         Assert.Null(error);
         Assert.Equal((antes.Saldo + cantidad, antes.Comprados + cantidad), (despues!.Saldo, despues.Comprados));
