@@ -72,9 +72,10 @@ public sealed class ApiClient
             try
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(cfg));
-                // Only a non-empty string replaces the default, and trailing slashes are trimmed
-                // from it.
-                if (doc.RootElement.TryGetProperty("apiUrl", out var u) && u.GetString() is { Length: > 0 } s)
+                // Only a non-empty absolute URI replaces the default, and trailing slashes are
+                // trimmed from it.
+                if (doc.RootElement.TryGetProperty("apiUrl", out var u) && u.GetString() is { Length: > 0 } s
+                    && Uri.TryCreate(s.TrimEnd('/'), UriKind.Absolute, out _))
                     baseUrl = s.TrimEnd('/');
             }
             catch { }
@@ -369,13 +370,13 @@ public sealed class ApiClient
     }
 
     /// <summary>
-    /// cuantas is always sent, defaulting to 200. q is escaped, and q and receptorRfc are each
+    /// cuantas is always sent, defaulting to 200. q and receptorRfc are escaped, and each is
     /// appended only when non-empty.
     /// </summary>
     public Task<List<FacturaRecibidaResumen>?> ListarRecibidasAsync(string? q = null, int cuantas = 200, string? receptorRfc = null)
         => Get<List<FacturaRecibidaResumen>>($"/api/recibidas?cuantas={cuantas}"
             + (string.IsNullOrEmpty(q) ? "" : "&q=" + Uri.EscapeDataString(q))
-            + (string.IsNullOrEmpty(receptorRfc) ? "" : "&receptorRfc=" + receptorRfc));
+            + (string.IsNullOrEmpty(receptorRfc) ? "" : "&receptorRfc=" + Uri.EscapeDataString(receptorRfc)));
 
     /// <summary>
     /// GetByteArrayAsync throws HttpRequestException on a non-success status. The XML comes back as
@@ -421,7 +422,7 @@ public sealed class ApiClient
     // --- Reportes ---
 
     private static string RutaReporte(string tipo, DateTime desde, DateTime hasta, string? emisorRfc) =>
-        $"/api/reportes/{tipo}?desde={desde:yyyy-MM-dd}&hasta={hasta:yyyy-MM-dd}" + (emisorRfc is null ? "" : "&emisorRfc=" + emisorRfc);
+        $"/api/reportes/{tipo}?desde={desde:yyyy-MM-dd}&hasta={hasta:yyyy-MM-dd}" + (emisorRfc is null ? "" : "&emisorRfc=" + Uri.EscapeDataString(emisorRfc));
 
     /// <summary>
     /// RutaReporte, shared by all four report calls, formats both dates as yyyy-MM-dd. It adds
@@ -446,19 +447,19 @@ public sealed class ApiClient
     // --- Fiscal SAT ---
 
     public Task<ResumenFiscalResicoAnual?> FiscalResicoAnualAsync(string emisorRfc, int anio) =>
-        Get<ResumenFiscalResicoAnual>($"/api/fiscal/anual?emisorRfc={emisorRfc}&anio={anio}");
+        Get<ResumenFiscalResicoAnual>($"/api/fiscal/anual?emisorRfc={Uri.EscapeDataString(emisorRfc)}&anio={anio}");
 
     /// <summary>
     /// Both emisorRfc and anio always go in the query; the workbook comes back as bytes.
     /// </summary>
     public Task<byte[]> FiscalPapelTrabajoAsync(string emisorRfc, int anio) =>
-        _http.GetByteArrayAsync($"/api/fiscal/resico/papel-trabajo?emisorRfc={emisorRfc}&anio={anio}");
+        _http.GetByteArrayAsync($"/api/fiscal/resico/papel-trabajo?emisorRfc={Uri.EscapeDataString(emisorRfc)}&anio={anio}");
 
     /// <summary>
     /// mes is sent as a plain integer next to anio and emisorRfc.
     /// </summary>
     public Task<byte[]> FiscalDiotExcelAsync(string emisorRfc, int anio, int mes) =>
-        _http.GetByteArrayAsync($"/api/fiscal/diot/excel?emisorRfc={emisorRfc}&anio={anio}&mes={mes}");
+        _http.GetByteArrayAsync($"/api/fiscal/diot/excel?emisorRfc={Uri.EscapeDataString(emisorRfc)}&anio={anio}&mes={mes}");
 
     /// <summary>
     /// Year-only query, one summary row per emisor.

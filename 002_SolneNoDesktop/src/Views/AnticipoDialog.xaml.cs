@@ -39,7 +39,7 @@ public partial class AnticipoDialog : DialogoBase
                 EmpresaCombo.ItemsSource = emisores;
                 EmpresaCombo.SelectedIndex = emisores.Count > 0 ? 0 : -1;
             }
-            catch { }
+            catch (Exception ex) { Error("❌ " + ex.Message); }
         };
         RfcBox.Focus();
     }

@@ -128,9 +128,9 @@ namespace SolneNo.Desktop.Views
         {
             // Una casa administra cuentas, así que al crear la empresa le
             // pregunta a cuál pertenece. Una cuenta suelta no pregunta nada.
-            List<CuentaResumen>? cuentas = ApiClient.Instancia.EsCasa
-                ? await ApiClient.Instancia.ListarCuentasAsync()
-                : null;
+            List<CuentaResumen>? cuentas;
+            try { cuentas = ApiClient.Instancia.EsCasa ? await ApiClient.Instancia.ListarCuentasAsync() : null; }
+            catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; return; }
             var dlg = new NuevaEmpresaDialog(cuentas) { Owner = Window.GetWindow(this) };
             // Cancelling the dialog returns before any API call or refresh.
             if (dlg.ShowDialog() != true) return;

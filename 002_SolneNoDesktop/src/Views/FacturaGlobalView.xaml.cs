@@ -76,7 +76,7 @@ public partial class FacturaGlobalView : UserControl
             // nothing is selected.
             if (EmpresaCombo.SelectedIndex < 0 && emisores.Count > 0) EmpresaCombo.SelectedIndex = 0;
         }
-        catch { }
+        catch (Exception ex) { ResultadoText.Text = $"❌ {ex.Message}"; }
         FolioTicketBox.Focus();
     }
 

@@ -53,7 +53,7 @@ public partial class FiscalView : UserControl
             EmpresaCombo.ItemsSource = opciones;
             EmpresaCombo.SelectedItem = opciones.FirstOrDefault(o => o == antes) ?? opciones.FirstOrDefault();
         }
-        catch { /* queda la lista anterior */ }
+        catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; } // queda la lista anterior
     }
 
     /// <summary>

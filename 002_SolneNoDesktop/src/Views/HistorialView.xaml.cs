@@ -226,10 +226,14 @@ public partial class HistorialView : UserControl
         // The save dialog comes first, so cancelling it makes no download request.
         var dialogo = new SaveFileDialog { FileName = $"{f.SerieFolio}.xml", Filter = "CFDI (*.xml)|*.xml" };
         if (dialogo.ShowDialog() != true) return;
-        var bytes = await ApiClient.Instancia.DescargarXmlAsync(f.F.Id);
-        // Overwrites any existing file at the chosen path.
-        await File.WriteAllBytesAsync(dialogo.FileName, bytes);
-        MensajeText.Text = $"XML guardado: {Path.GetFileName(dialogo.FileName)}";
+        try
+        {
+            var bytes = await ApiClient.Instancia.DescargarXmlAsync(f.F.Id);
+            // Overwrites any existing file at the chosen path.
+            await File.WriteAllBytesAsync(dialogo.FileName, bytes);
+            MensajeText.Text = $"XML guardado: {Path.GetFileName(dialogo.FileName)}";
+        }
+        catch (Exception ex) { MensajeText.Text = $"❌ {ex.Message}"; }
     }
 
     private async void OnGuardarPdf(object sender, RoutedEventArgs e)
@@ -238,9 +242,13 @@ public partial class HistorialView : UserControl
         if (f is null) return;
         var dialogo = new SaveFileDialog { FileName = $"{f.SerieFolio}.pdf", Filter = "PDF (*.pdf)|*.pdf" };
         if (dialogo.ShowDialog() != true) return;
-        var bytes = await ApiClient.Instancia.DescargarPdfAsync(f.F.Id);
-        await File.WriteAllBytesAsync(dialogo.FileName, bytes);
-        MensajeText.Text = $"PDF guardado: {Path.GetFileName(dialogo.FileName)}";
+        try
+        {
+            var bytes = await ApiClient.Instancia.DescargarPdfAsync(f.F.Id);
+            await File.WriteAllBytesAsync(dialogo.FileName, bytes);
+            MensajeText.Text = $"PDF guardado: {Path.GetFileName(dialogo.FileName)}";
+        }
+        catch (Exception ex) { MensajeText.Text = $"❌ {ex.Message}"; }
     }
 
     private async void OnCancelar(object sender, RoutedEventArgs e)

@@ -94,11 +94,13 @@ public partial class LoginWindow : Window
     }
 
     /// <summary>
-    /// The button stays disabled for the whole attempt, so a click and an Enter press cannot start
-    /// overlapping logins; finally re-enables it on every exit, including the early returns.
+    /// The button stays disabled for the whole attempt, and an attempt that finds it disabled returns
+    /// at once, so a click and an Enter press cannot start overlapping logins; finally re-enables it
+    /// on every exit, including the early returns.
     /// </summary>
     private async Task IntentarLogin()
     {
+        if (!EntrarBtn.IsEnabled) return;
         ErrorText.Visibility = Visibility.Collapsed;
         EntrarBtn.IsEnabled = false;
         try

@@ -19,8 +19,9 @@ public partial class NuevaEmpresaDialog : DialogoBase
         // to fit it, and the account marked EsCasa is preselected, otherwise the first one.
         if (cuentas is { Count: > 0 })
         {
-            CuentaCombo.ItemsSource = cuentas.Where(c => c.Activa).ToList();
-            CuentaCombo.SelectedItem = cuentas.FirstOrDefault(c => c.EsCasa) ?? cuentas[0];
+            var activas = cuentas.Where(c => c.Activa).ToList();
+            CuentaCombo.ItemsSource = activas;
+            CuentaCombo.SelectedItem = activas.FirstOrDefault(c => c.EsCasa) ?? activas.FirstOrDefault();
             CuentaPanel.Visibility = Visibility.Visible;
             Height += 64;
         }

@@ -76,9 +76,13 @@ public partial class PrefacturasView : UserControl
         // ShowDialog returns a nullable bool, and both false and null (cancelled or closed) stop
         // here before any download.
         if (dialogo.ShowDialog() != true) return;
-        var pdf = await ApiClient.Instancia.DescargarPdfPrefacturaAsync(f.P.Id);
-        await System.IO.File.WriteAllBytesAsync(dialogo.FileName, pdf);
-        MensajeText.Text = $"PDF guardado: {System.IO.Path.GetFileName(dialogo.FileName)}";
+        try
+        {
+            var pdf = await ApiClient.Instancia.DescargarPdfPrefacturaAsync(f.P.Id);
+            await System.IO.File.WriteAllBytesAsync(dialogo.FileName, pdf);
+            MensajeText.Text = $"PDF guardado: {System.IO.Path.GetFileName(dialogo.FileName)}";
+        }
+        catch (Exception ex) { MensajeText.Text = $"❌ {ex.Message}"; }
     }
 
     private async void OnEnviar(object sender, RoutedEventArgs e)

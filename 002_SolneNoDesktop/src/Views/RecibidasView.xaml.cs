@@ -271,9 +271,13 @@ public partial class RecibidasView : UserControl
         var dialogo = new SaveFileDialog { FileName = fila.F.Uuid + ".xml", Filter = "CFDI (*.xml)|*.xml" };
         if (dialogo.ShowDialog() != true) return;
         // The download starts only after a destination has been chosen.
-        var bytes = await ApiClient.Instancia.DescargarXmlRecibidaAsync(fila.F.Id);
-        await File.WriteAllBytesAsync(dialogo.FileName, bytes);
-        MensajeText.Text = "XML guardado: " + Path.GetFileName(dialogo.FileName);
+        try
+        {
+            var bytes = await ApiClient.Instancia.DescargarXmlRecibidaAsync(fila.F.Id);
+            await File.WriteAllBytesAsync(dialogo.FileName, bytes);
+            MensajeText.Text = "XML guardado: " + Path.GetFileName(dialogo.FileName);
+        }
+        catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; }
     }
 
     private async void OnVerificarSat(object sender, RoutedEventArgs e)
@@ -294,13 +298,17 @@ public partial class RecibidasView : UserControl
             $"{fila.EmisorNombre} — {fila.Total:C2}. El IVA se acredita y el gasto se deduce en el mes del pago.",
             fila.F.FechaPagoUtc?.ToLocalTime() ?? fila.Fecha) { Owner = Window.GetWindow(this) };
         if (dialogo.ShowDialog() != true) return;
-        var ok = await ApiClient.Instancia.MarcarPagadaRecibidaAsync(fila.F.Id, dialogo.Fecha);
-        // Only the invoice list reloads; the requests and settings stay as they are.
-        await CargarRecibidasAsync();
-        // The dialog may return no date. That clears the payment date, and the message says the
-        // expense counts in its month of issue.
-        MensajeText.Text = !ok ? "❌ No se pudo guardar la fecha de pago"
-            : dialogo.Fecha is { } d ? $"✔ Pagada el {d:yyyy-MM-dd}" : "✔ Sin fecha de pago: cuenta en su mes de emisión";
+        try
+        {
+            var ok = await ApiClient.Instancia.MarcarPagadaRecibidaAsync(fila.F.Id, dialogo.Fecha);
+            // Only the invoice list reloads; the requests and settings stay as they are.
+            await CargarRecibidasAsync();
+            // The dialog may return no date. That clears the payment date, and the message says the
+            // expense counts in its month of issue.
+            MensajeText.Text = !ok ? "❌ No se pudo guardar la fecha de pago"
+                : dialogo.Fecha is { } d ? $"✔ Pagada el {d:yyyy-MM-dd}" : "✔ Sin fecha de pago: cuenta en su mes de emisión";
+        }
+        catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; }
     }
 
     private async void OnCambiarDeducible(object sender, RoutedEventArgs e)
@@ -308,10 +316,14 @@ public partial class RecibidasView : UserControl
         if (RecibidasGrid.SelectedItem is not RecibidaFila fila) return;
         // Sends the opposite of the row's flag. The message reads the row's old value, so a row
         // that was deductible reports "NO deducible".
-        var ok = await ApiClient.Instancia.MarcarDeducibleRecibidaAsync(fila.F.Id, !fila.F.Deducible);
-        await CargarRecibidasAsync();
-        MensajeText.Text = ok ? fila.F.Deducible ? "✔ Marcada NO deducible" : "✔ Marcada deducible"
-            : "❌ No se pudo cambiar";
+        try
+        {
+            var ok = await ApiClient.Instancia.MarcarDeducibleRecibidaAsync(fila.F.Id, !fila.F.Deducible);
+            await CargarRecibidasAsync();
+            MensajeText.Text = ok ? fila.F.Deducible ? "✔ Marcada NO deducible" : "✔ Marcada deducible"
+                : "❌ No se pudo cambiar";
+        }
+        catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; }
     }
 
     /// <summary>Fila de la solicitud de descarga.</summary>

@@ -54,7 +54,9 @@ public partial class UsuariosView : UserControl
     private async void OnNuevo(object sender, RoutedEventArgs e)
     {
         // Accounts are fetched only when EsCasa; otherwise the dialog gets null.
-        var cuentas = ApiClient.Instancia.EsCasa ? await ApiClient.Instancia.ListarCuentasAsync() : null;
+        List<CuentaResumen>? cuentas;
+        try { cuentas = ApiClient.Instancia.EsCasa ? await ApiClient.Instancia.ListarCuentasAsync() : null; }
+        catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; return; }
         var dialogo = new NuevoUsuarioDialog(cuentas)
         {
             Owner = Window.GetWindow(this)

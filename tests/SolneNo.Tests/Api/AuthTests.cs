@@ -26,6 +26,22 @@ public sealed class AuthTests(ServidorApi servidor)
     }
 
     [Fact]
+    public void Un_apiUrl_que_no_es_URI_absoluta_deja_la_direccion_por_omision()
+    {
+        var antes = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var datos = Directory.CreateTempSubdirectory("solneno-config-").FullName;
+        Directory.CreateDirectory(Path.Combine(datos, "SolneNo"));
+        File.WriteAllText(Path.Combine(datos, "SolneNo", "config.json"), """{"apiUrl":"api.solneno.mx"}""");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", datos);
+        try { Assert.False(((ApiClient)Activator.CreateInstance(typeof(ApiClient), nonPublic: true)!).Autenticado); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", antes);
+            Directory.Delete(datos, true);
+        }
+    }
+
+    [Fact]
     public async Task Registro_confirmacion_y_entrada()
     {
         var (reg, _) = await Api.RegistrarAsync(new RegistroRequest("Taller Ruiz", "Luis Ruiz", "luis@prueba.mx", "Secreta.123"));

@@ -4,6 +4,7 @@
  * marcas de deducible y pago, el estado SAT de un recibido y la verificación automática.
  */
 using System.Globalization;
+using System.Security;
 using System.Text;
 using SolneNo.Desktop.Servicios;
 
@@ -115,7 +116,7 @@ public sealed class RecibidasTests(ServidorApi servidor)
         File.WriteAllText(ruta, string.Create(CultureInfo.InvariantCulture, $"""
             <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" Version="4.0" Fecha="{fecha:yyyy-MM-ddTHH:mm:ss}" SubTotal="{subTotal}" Moneda="{moneda}" TipoCambio="{tipoCambio}" Total="{subTotal + iva - ivaRetenido}" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" FormaPago="03" LugarExpedicion="01000">
               <cfdi:Emisor Rfc="{proveedor}" Nombre="PROVEEDOR {proveedor}" RegimenFiscal="601"/>
-              <cfdi:Receptor Rfc="{receptor}" Nombre="RECEPTOR" DomicilioFiscalReceptor="01000" RegimenFiscalReceptor="601" UsoCFDI="G03"/>
+              <cfdi:Receptor Rfc="{SecurityElement.Escape(receptor)}" Nombre="RECEPTOR" DomicilioFiscalReceptor="01000" RegimenFiscalReceptor="601" UsoCFDI="G03"/>
               <cfdi:Conceptos><cfdi:Concepto ClaveProdServ="14111500" Cantidad="1" ClaveUnidad="H87" Descripcion="Papelería" ValorUnitario="{subTotal}" Importe="{subTotal}" ObjetoImp="02"/></cfdi:Conceptos>
               <cfdi:Impuestos>{retenciones}<cfdi:Traslados><cfdi:Traslado Base="{subTotal}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{iva}"/></cfdi:Traslados></cfdi:Impuestos>
               <cfdi:Complemento><tfd:TimbreFiscalDigital xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="1.1" UUID="{Guid.NewGuid()}"/></cfdi:Complemento>

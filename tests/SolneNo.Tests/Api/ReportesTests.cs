@@ -17,7 +17,7 @@ public sealed class ReportesTests(ServidorApi servidor)
     [Fact]
     public async Task ReporteNetaLaNotaDeCreditoYApartaLaCancelada()
     {
-        var e = await EmpresaConCsd("REP010101AA1", "601");
+        var e = await EmpresaConCsd("R&P010101AA1", "601");
         var factura = await Emitir(e, 1000m);
         Assert.Null((await Api.NotaCreditoAsync(factura.Id, new NotaCreditoRequest(Monto: 116m))).Error);
         Assert.Null((await Api.CancelarAsync((await Emitir(e, 300m)).Id, new CancelarFacturaRequest("02"))).Error);
@@ -59,7 +59,7 @@ public sealed class ReportesTests(ServidorApi servidor)
     public async Task DiotUnRenglonPorProveedorDeLosDeduciblesPagadosEnElMes()
     {
         await servidor.EntrarAdmin();
-        var e = await RecibidasTests.EmpresaConFiel(Api, "DIO010101AA1");
+        var e = await RecibidasTests.EmpresaConFiel(Api, "D&O010101AA1");
         RecibidasTests.Cfdi(servidor, "PRO040404DD4", e.Rfc, Hoy, 1000m, ivaRetenido: 106.67m);
         RecibidasTests.Cfdi(servidor, "PRO040404DD4", e.Rfc, Hoy, 500m);
         RecibidasTests.Cfdi(servidor, "PRO050505EE5", e.Rfc, Hoy.AddMonths(-1), 200m);
