@@ -19,7 +19,7 @@ public partial class NuevoUsuarioDialog : DialogoBase
         InitializeComponent();
         PasswordBox.Text = GenerarTemporal();
         // The account picker appears only for a non-empty list, growing the window by 64 and
-        // preselecting the EsCasa account or else the first.
+        // preselecting the active EsCasa account or else the first active one.
         if (cuentas is { Count: > 0 })
         {
             var activas = cuentas.Where(c => c.Activa).ToList();
