@@ -16,7 +16,7 @@ public partial class NuevaEmpresaDialog : DialogoBase
     {
         InitializeComponent();
         // The account picker appears only when a non-empty list is passed; the window grows by 64
-        // to fit it, and of the active accounts the one marked EsCasa is preselected, otherwise the first.
+        // to fit it, and the active account marked EsCasa is preselected, otherwise the first active.
         if (cuentas is { Count: > 0 })
         {
             var activas = cuentas.Where(c => c.Activa).ToList();
