@@ -30,7 +30,7 @@ public partial class AnticiposView : UserControl
         try
         {
             var anticipos = await ApiClient.Instancia.ListarAnticiposAsync();
-            Grid_.ItemsSource = anticipos.Select(a => new Fila(a)).ToList();
+            AnticiposGrid.ItemsSource = anticipos.Select(a => new Fila(a)).ToList();
             // The summary counts every advance and adds up their SaldoDisponible. For example,
             // balances of 500 and 0 give "2 anticipos — disponible total: $500.00", with currency
             // formatted in the current culture.
@@ -43,7 +43,7 @@ public partial class AnticiposView : UserControl
         }
     }
 
-    private Fila? Seleccion => Grid_.SelectedItem as Fila;
+    private Fila? Seleccion => AnticiposGrid.SelectedItem as Fila;
 
     private void OnSeleccion(object sender, SelectionChangedEventArgs e)
     {

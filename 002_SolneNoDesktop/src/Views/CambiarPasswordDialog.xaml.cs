@@ -10,7 +10,7 @@ using System.Windows;
 namespace SolneNo.Desktop.Views;
 
 /// <summary>
-/// CS-4: cambio de contraseña del usuario autenticado. Con <c>forzado</c> es el primer acceso y
+/// Cambio de contraseña del usuario autenticado. Con <c>forzado</c> es el primer acceso y
 /// el aviso lo deja claro. Requiere la anterior.
 /// </summary>
 public partial class CambiarPasswordDialog

@@ -13,7 +13,7 @@ using SolneNo.Desktop.Servicios;
 namespace SolneNo.Desktop.Views;
 
 /// <summary>
-/// CS-3: catálogo de clientes y de conceptos frecuentes.
+/// Catálogo de clientes y de conceptos frecuentes.
 /// </summary>
 public partial class CatalogosView : UserControl
 {
@@ -192,7 +192,7 @@ public partial class CatalogosView : UserControl
 
     /// <summary>
     /// Fila de la rejilla de conceptos. Aquí entran las retenciones y el IEPS para ver de un
-    /// vistazo qué impuestos carga cada concepto (CS-3c).
+    /// vistazo qué impuestos carga cada concepto.
     /// </summary>
     private sealed record ConceptoFila(ConceptoFrecuenteResumen Datos)
     {

@@ -33,10 +33,10 @@ public partial class ConfigFiscalDialog : DialogoBase
         TituloText.Text = "DATOS FISCALES DE " + empresa.Rfc + " — RÉGIMEN " + empresa.RegimenFiscal;
         // A 13-character RFC gets the natural-person (persona física) text; any other length gets
         // the legal-entity text.
-        var persona = empresa.Rfc.Length == 13;
+        var personaFisica = empresa.Rfc.Length == 13;
         MetodoText.Text = empresa.RegimenFiscal switch
         {
-            "626" => persona
+            "626" => personaFisica
                 ? "RESICO persona física: tasa plana sobre lo cobrado; aquí no se usa nada más que la info (no hay deducciones)."
                 : "RESICO persona moral: (cobrado − deducciones pagadas − PTU − pérdidas) × 30 %.",
             "612" => "Actividad empresarial y profesional: utilidad acumulada con tarifa elevada al periodo; usa pérdidas y PTU.",

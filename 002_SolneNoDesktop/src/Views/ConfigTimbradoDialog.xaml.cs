@@ -109,9 +109,9 @@ public partial class ConfigTimbradoDialog : DialogoBase
         }
     }
 
-    private bool Visible => PasswordVisibleBox.Visibility == Visibility.Visible;
+    private bool PasswordVisible => PasswordVisibleBox.Visibility == Visibility.Visible;
 
-    private string PasswordActual => Visible ? PasswordVisibleBox.Text : PasswordBox.Password;
+    private string PasswordActual => PasswordVisible ? PasswordVisibleBox.Text : PasswordBox.Password;
 
     /// <summary>
     /// Text typed while the password was revealed is copied into PasswordBox before the plain box
@@ -136,7 +136,7 @@ public partial class ConfigTimbradoDialog : DialogoBase
 
     private void OnVerPassword(object sender, RoutedEventArgs e)
     {
-        if (!Visible)
+        if (!PasswordVisible)
         {
             // Revealing copies the masked password into the plain box, so both hold the same text
             // at the moment of the switch.

@@ -44,7 +44,7 @@ public partial class CuentasView : UserControl
         try
         {
             var cuentas = await ApiClient.Instancia.ListarCuentasAsync();
-            Grid_.ItemsSource = cuentas.Select(c => new Fila(c)).ToList();
+            CuentasGrid.ItemsSource = cuentas.Select(c => new Fila(c)).ToList();
             MensajeText.Text = $"{cuentas.Count} cuentas";
         }
         catch (Exception ex)
@@ -54,7 +54,7 @@ public partial class CuentasView : UserControl
         }
     }
 
-    private Fila? Seleccion => Grid_.SelectedItem as Fila;
+    private Fila? Seleccion => CuentasGrid.SelectedItem as Fila;
 
     private void OnSeleccion(object sender, SelectionChangedEventArgs e) => ActualizarBotones();
 
@@ -73,8 +73,7 @@ public partial class CuentasView : UserControl
 
     private async void OnNueva(object sender, RoutedEventArgs e)
     {
-        var owner = Window.GetWindow(this);
-        var dialogo = new NuevaCuentaDialog { Owner = owner };
+        var dialogo = new NuevaCuentaDialog { Owner = Window.GetWindow(this) };
         if (dialogo.ShowDialog() != true)
         {
             return;

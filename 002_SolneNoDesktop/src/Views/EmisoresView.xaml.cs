@@ -46,7 +46,7 @@ namespace SolneNo.Desktop.Views
             {
                 var emisores = await ApiClient.Instancia.ListarEmisoresAsync();
                 // Rows are rebuilt from scratch, so any selection is lost after each refresh.
-                Grid_.ItemsSource = emisores.Select(e => new Fila(e)).ToList();
+                EmisoresGrid.ItemsSource = emisores.Select(e => new Fila(e)).ToList();
                 MensajeText.Text = $"{emisores.Count} empresas";
             }
             catch (Exception ex)
@@ -106,7 +106,7 @@ namespace SolneNo.Desktop.Views
         /// <summary>
         /// Null when no row is selected.
         /// </summary>
-        private Fila? Seleccion => Grid_.SelectedItem as Fila;
+        private Fila? Seleccion => EmisoresGrid.SelectedItem as Fila;
 
         private void OnSeleccion(object sender, SelectionChangedEventArgs e)
             => ActualizarBotones();

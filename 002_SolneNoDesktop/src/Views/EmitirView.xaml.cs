@@ -538,13 +538,13 @@ public partial class EmitirView : UserControl
         // 31.09.
         var subtotal = _conceptos.Sum(c => c.Importe);
         var descuento = _conceptos.Sum(c => c.Descuento ?? 0);
-        var iva = _conceptos.Sum(c => c.IvaImporte + c.IepsImporte);
+        var traslados = _conceptos.Sum(c => c.IvaImporte + c.IepsImporte);
         var ret = _conceptos.Sum(c => c.Retenciones);
         SubtotalText.Text = "Subtotal: " + subtotal.ToString("C2", MX)
             + (descuento > 0 ? "  −Desc: " + descuento.ToString("C2", MX) : "");
-        IvaText.Text = "Traslados: " + iva.ToString("C2", MX)
+        TrasladosText.Text = "Traslados: " + traslados.ToString("C2", MX)
             + (ret > 0 ? "  −Ret: " + ret.ToString("C2", MX) : "");
-        TotalText.Text = "TOTAL: " + (subtotal - descuento + iva - ret).ToString("C2", MX);
+        TotalText.Text = "TOTAL: " + (subtotal - descuento + traslados - ret).ToString("C2", MX);
     }
 
     private void OnTerceroCambia(object sender, RoutedEventArgs e)

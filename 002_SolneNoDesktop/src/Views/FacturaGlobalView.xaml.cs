@@ -21,7 +21,7 @@ namespace SolneNo.Desktop.Views;
 /// <summary>
 /// VISTA FACTURA GLOBAL: el despachador captura los tickets del periodo como
 /// filas de una cuadrícula; al terminar, un clic timbra una sola CFDI global
-/// con una línea por ticket (cfdi-rules.md §5). Cada ticket se captura con su
+/// con una línea por ticket. Cada ticket se captura con su
 /// propio IVA: en gasolina hay tasas de 0/8/16% según el estado.
 /// </summary>
 public partial class FacturaGlobalView : UserControl
@@ -91,16 +91,12 @@ public partial class FacturaGlobalView : UserControl
         // still unassigned.
         if (MesCombo == null) return;
         MesCombo.ItemsSource = EsBimestral ? Bimestres : MesesCalendario;
-        var mes = hoy(); // se preselecciona el mes/bimestre que se está reportando
+        var mes = MesAnterior(); // se preselecciona el mes/bimestre que se está reportando
         // If the previous month is 7, bimonthly selects index (7-1)/2 = 3, "16 — Jul-Ago", and
         // monthly selects index 6, "07 — Julio".
         MesCombo.SelectedIndex = EsBimestral ? (mes - 1) / 2 : mes - 1;
 
-        static int hoy()
-        {
-            var d = DateTime.Today.AddMonths(-1);
-            return d.Month;
-        }
+        static int MesAnterior() => DateTime.Today.AddMonths(-1).Month;
     }
 
     private void OnPeriodicidadCambia(object sender, SelectionChangedEventArgs e) => CargarMeses();

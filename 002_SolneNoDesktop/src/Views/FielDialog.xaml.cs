@@ -15,7 +15,7 @@ namespace SolneNo.Desktop.Views;
 /// <summary>
 /// Pantalla de e.firma (FIEL) para la descarga masiva SAT: el gerente elige un
 /// par .cer/.key + contraseña de la llave. El .key y la contraseña se guardan
-/// encriptados en el API (app.md §5.6); aquí solo viajan por HTTPS y una vez.
+/// encriptados en el API; aquí solo viajan por HTTPS y una vez.
 /// </summary>
 public partial class FielDialog : DialogoBase
 {

@@ -161,11 +161,10 @@ public partial class FiscalView : UserControl
         MensajeText.Text = "Exportando…";
         try
         {
-            var ruta = dlg.FileName;
             var bytes = await ApiClient.Instancia.FiscalPapelTrabajoAsync(_rfc, _anio);
             // The file is written only after the whole workbook has arrived; if the request
             // throws, nothing is written and the error is shown instead.
-            await File.WriteAllBytesAsync(ruta, bytes);
+            await File.WriteAllBytesAsync(dlg.FileName, bytes);
             MensajeText.Text = "✔ " + Path.GetFileName(dlg.FileName);
         }
         catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; }
@@ -209,9 +208,8 @@ public partial class FiscalView : UserControl
         MensajeText.Text = "Exportando DIOT…";
         try
         {
-            var ruta = dlg.FileName;
             var bytes = await ApiClient.Instancia.FiscalDiotExcelAsync(_rfc, _anio, mes);
-            await File.WriteAllBytesAsync(ruta, bytes);
+            await File.WriteAllBytesAsync(dlg.FileName, bytes);
             MensajeText.Text = "✔ " + Path.GetFileName(dlg.FileName);
         }
         catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; }

@@ -79,7 +79,7 @@ public partial class HistorialView : UserControl
         // had.
         try
         {
-            var tipo = TipoFiltro.SelectedIndex switch { 1 => "I", 2 => "E", 3 => "P", _ => (string?)null };
+            var tipo = TipoFiltro.SelectedIndex switch { 1 => "I", 2 => "E", 3 => "P", _ => null };
             var estado = EstadoFiltro.SelectedIndex > 0 ? ((ComboBoxItem)EstadoFiltro.SelectedItem).Content as string : null;
             // Blank search text is sent as null, and any other text is trimmed first; an empty
             // date picker sends null.
@@ -87,7 +87,7 @@ public partial class HistorialView : UserControl
                 string.IsNullOrWhiteSpace(BuscarBox.Text) ? null : BuscarBox.Text.Trim(),
                 tipo, estado, DesdeFiltro.SelectedDate, HastaFiltro.SelectedDate);
             // Replaces the whole row list instead of updating rows in place.
-            Grid_.ItemsSource = lista.Select(f => new Fila(f)).ToList();
+            FacturasGrid.ItemsSource = lista.Select(f => new Fila(f)).ToList();
             MensajeText.Text = $"{lista.Count} comprobantes";
         }
         catch (Exception ex) { MensajeText.Text = $"❌ {ex.Message}"; }
@@ -114,7 +114,7 @@ public partial class HistorialView : UserControl
     /// <summary>
     /// Null when nothing is selected; every handler below checks for that before acting.
     /// </summary>
-    private Fila? Seleccion => Grid_.SelectedItem as Fila;
+    private Fila? Seleccion => FacturasGrid.SelectedItem as Fila;
 
     private void OnSeleccion(object sender, SelectionChangedEventArgs e) => ActualizarBotones();
 
@@ -281,14 +281,14 @@ public partial class HistorialView : UserControl
         {
             // A null draft is reported as unreadable, and exceptions are caught below, so the
             // event fires only with a real draft.
-            var corregida = await ApiClient.Instancia.BorradorSustitucionAsync(f.F.Id);
-            if (corregida is null)
+            var borrador = await ApiClient.Instancia.BorradorSustitucionAsync(f.F.Id);
+            if (borrador is null)
             {
                 MensajeText.Text = "❌ No se pudo leer la factura.";
                 return;
             }
             MensajeText.Text = "";
-            SustituirSolicitado?.Invoke(corregida, $"{f.SerieFolio} · {f.Uuid}");
+            SustituirSolicitado?.Invoke(borrador, $"{f.SerieFolio} · {f.Uuid}");
         }
         catch (Exception ex) { MensajeText.Text = $"❌ {ex.Message}"; }
     }
@@ -300,9 +300,9 @@ public partial class HistorialView : UserControl
         // MXN returns null at once, and a cancelled dialog also returns null, so callers check
         // Moneda again to tell the two apart.
         if (f.Moneda == "MXN") return null;
-        var tipoCambio = new MontoDialog("TIPO DE CAMBIO", $"La factura {f.SerieFolio} es en {f.Moneda}: captura el tipo de cambio a pesos.")
+        var dlg = new MontoDialog("TIPO DE CAMBIO", $"La factura {f.SerieFolio} es en {f.Moneda}: captura el tipo de cambio a pesos.")
             { Owner = Window.GetWindow(this) };
-        return tipoCambio.ShowDialog() == true ? tipoCambio.Monto : null;
+        return dlg.ShowDialog() == true ? dlg.Monto : null;
     }
 
     /// <summary>Descuento, devolucion o bonificacion: genera un CFDI de egreso (NC) por el monto capturado,

@@ -16,7 +16,7 @@ public partial class NuevaCuentaDialog : DialogoBase
     public NuevaCuentaDialog()
     {
         InitializeComponent();
-        PasswordBox.Text = GenerarTemporal();
+        PasswordTemporalBox.Text = GenerarTemporal();
         NombreBox.Focus();
     }
 
@@ -42,10 +42,10 @@ public partial class NuevaCuentaDialog : DialogoBase
         var email = EmailBox.Text.Trim();
         if (email.Length < 5 || !email.Contains('@')) { Error("Email del administrador inválido."); return; }
         if (string.IsNullOrWhiteSpace(AdminNombreBox.Text)) { Error("Falta el nombre del administrador."); return; }
-        if (PasswordBox.Text.Trim().Length < 8) { Error("La contraseña temporal necesita al menos 8 caracteres."); return; }
+        if (PasswordTemporalBox.Text.Trim().Length < 8) { Error("La contraseña temporal necesita al menos 8 caracteres."); return; }
 
         Resultado = new CrearCuentaRequest(
-            NombreBox.Text.Trim(), email, AdminNombreBox.Text.Trim(), PasswordBox.Text.Trim());
+            NombreBox.Text.Trim(), email, AdminNombreBox.Text.Trim(), PasswordTemporalBox.Text.Trim());
         DialogResult = true;
     }
 

@@ -17,7 +17,7 @@ public partial class NuevoUsuarioDialog : DialogoBase
     public NuevoUsuarioDialog(List<CuentaResumen>? cuentas = null)
     {
         InitializeComponent();
-        PasswordBox.Text = GenerarTemporal();
+        PasswordTemporalBox.Text = GenerarTemporal();
         // The account picker appears only for a non-empty list, growing the window by 64 and
         // preselecting the active EsCasa account or else the first active one.
         if (cuentas is { Count: > 0 })
@@ -47,13 +47,13 @@ public partial class NuevoUsuarioDialog : DialogoBase
         var email = EmailBox.Text.Trim();
         if (email.Length < 5 || !email.Contains('@')) { Error("Email inválido."); return; }
         if (string.IsNullOrWhiteSpace(NombreBox.Text)) { Error("Falta el nombre."); return; }
-        if (PasswordBox.Text.Trim().Length < 8) { Error("La contraseña temporal necesita al menos 8 caracteres."); return; }
+        if (PasswordTemporalBox.Text.Trim().Length < 8) { Error("La contraseña temporal necesita al menos 8 caracteres."); return; }
 
         // With no role selected, or an item whose Content is not a string, the role falls back to
         // "Operador".
         var rol = (RolCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content as string ?? "Operador";
         // The account Id is null when the picker was hidden or left empty.
-        Resultado = new CrearUsuarioRequest(email, NombreBox.Text.Trim(), rol, PasswordBox.Text.Trim(),
+        Resultado = new CrearUsuarioRequest(email, NombreBox.Text.Trim(), rol, PasswordTemporalBox.Text.Trim(),
             (CuentaCombo.SelectedItem as CuentaResumen)?.Id);
         DialogResult = true;
     }

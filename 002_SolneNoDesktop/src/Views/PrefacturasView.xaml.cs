@@ -31,7 +31,7 @@ public partial class PrefacturasView : UserControl
         try
         {
             var items = await ApiClient.Instancia.ListarPrefacturasAsync();
-            Grid_.ItemsSource = items.Select(p => new Fila(p)).ToList();
+            PrefacturasGrid.ItemsSource = items.Select(p => new Fila(p)).ToList();
             // The count of rows with Estado "Pendiente" is shown alongside the total; for example,
             // three rows with one pending show "3 prefacturas (1 pendientes)".
             MensajeText.Text = $"{items.Count} prefacturas ({items.Count(p => p.Estado == "Pendiente")} pendientes)";
@@ -47,7 +47,7 @@ public partial class PrefacturasView : UserControl
     /// <summary>
     /// This is null when no row is selected, and every handler checks that first.
     /// </summary>
-    private Fila? Seleccion => Grid_.SelectedItem as Fila;
+    private Fila? Seleccion => PrefacturasGrid.SelectedItem as Fila;
 
     private void OnSeleccion(object sender, SelectionChangedEventArgs e) => ActualizarBotones();
 

@@ -87,7 +87,7 @@ public partial class RecuperarDialog : DialogoBase
             EmailPanel.Visibility = Visibility.Collapsed;
             CodigoPanel.Visibility = Visibility.Visible;
             CodigoAvisoText.Text = resp!.Mensaje;
-            Helpers.Tracking.SetText(ConfirmarText, "Restablecer");
+            ConfirmarText.Text = "Restablecer";
             // Grows the window to fit the code panel, which has more fields than the email panel.
             Height = 470;
             CodigoBox.Focus();

@@ -68,7 +68,7 @@ public partial class RegistroDialog : DialogoBase
         FormPanel.Visibility = Visibility.Collapsed;
         CodigoPanel.Visibility = Visibility.Visible;
         CodigoAvisoText.Text = aviso;
-        Helpers.Tracking.SetText(ConfirmarText, "Confirmar");
+        ConfirmarText.Text = "Confirmar";
         // Shrinks the window because the code panel is shorter than the form.
         Height = 400;
         CodigoBox.Focus();

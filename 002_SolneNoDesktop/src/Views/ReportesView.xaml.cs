@@ -133,11 +133,10 @@ public partial class ReportesView : UserControl
         MensajeText.Text = "Exportando…";
         try
         {
-            var ruta = dialogo.FileName;
             var bytes = await ApiClient.Instancia.ReporteExcelAsync(desde, hasta, rfc);
             // The workbook is downloaded before anything is written, so a failed request neither
             // creates nor overwrites the chosen file.
-            await File.WriteAllBytesAsync(ruta, bytes);
+            await File.WriteAllBytesAsync(dialogo.FileName, bytes);
             MensajeText.Text = "✔ " + Path.GetFileName(dialogo.FileName);
         }
         catch (Exception ex)

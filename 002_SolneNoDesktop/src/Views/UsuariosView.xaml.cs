@@ -30,13 +30,13 @@ public partial class UsuariosView : UserControl
         try
         {
             var usuarios = await ApiClient.Instancia.ListarUsuariosAsync();
-            Grid_.ItemsSource = usuarios.Select(u => new Fila(u)).ToList();
+            UsuariosGrid.ItemsSource = usuarios.Select(u => new Fila(u)).ToList();
             MensajeText.Text = $"{usuarios.Count} usuarios";
         }
         catch (Exception ex) { MensajeText.Text = "❌ " + ex.Message; }
     }
 
-    private Fila? Seleccion => Grid_.SelectedItem as Fila;
+    private Fila? Seleccion => UsuariosGrid.SelectedItem as Fila;
 
     private void OnSeleccion(object sender, System.Windows.Controls.SelectionChangedEventArgs e) => ActualizarBotones();
 
