@@ -22,7 +22,7 @@ public class Complemento
     /// This is the only element here given the Pagos20 namespace URI, the same one SatResources
     /// registers the Pagos schema under. A null Pagos writes no element.
     /// </summary>
-    [XmlElement("Pagos", Namespace = "http://www.sat.gob.mx/Pagos20")]
+    [XmlElement("Pagos", Namespace = CfdiConstantes.NamespacePago20)]
     public Pagos? Pagos { get; set; }
 }
 

@@ -134,9 +134,9 @@ public static class ComprobantePagoFactory
 
         // Fecha takes the local clock at build time; the payment date goes only into
         // Pago.FechaPago.
-        var comprobante = new Cfdi.Comprobante
+        return new Cfdi.Comprobante
         {
-            SchemaLocation = "http://www.sat.gob.mx/cfd/4 http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd http://www.sat.gob.mx/Pagos20 http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd",
+            SchemaLocation = CfdiConstantes.SchemaLocation + " " + CfdiConstantes.SchemaLocationPago20,
             Serie = serie, Folio = folio, Fecha = DateTime.Now,
             TipoDeComprobante = "P", Moneda = "XXX", SubTotal = 0m, Total = 0m,
             Exportacion = "01",
@@ -168,7 +168,6 @@ public static class ComprobantePagoFactory
                 Pagos = new Cfdi.Pagos { Totales = totales, ListaPagos = new List<Cfdi.Pago> { pago } },
             },
         };
-        return comprobante;
 
         // Prorratea por la proporción del monto pagado sobre el
         // Total del documento que se está pagando.

@@ -83,20 +83,20 @@ public static class ConstructorComprobante
                 {
                     // For a Cuota factor the returned base is the quantity, not money, and that
                     // quantity goes into both the concept node and the header group.
-                    var (baseLinea2, importe2) = CalculaTraslado(linea, baseLinea, spec.Cantidad);
+                    var (baseTraslado, importeTraslado) = CalculaTraslado(linea, baseLinea, spec.Cantidad);
                     // Exempt IEPS adds nothing here because its importe is null.
-                    ajusteIeps += importe2 ?? 0;
-                    impuestos.Traslados.Add(NuevoTraslado(linea, baseLinea2, importe2));
-                    AcumulaTraslado(trasladados, linea, baseLinea2, importe2);
+                    ajusteIeps += importeTraslado ?? 0;
+                    impuestos.Traslados.Add(NuevoTraslado(linea, baseTraslado, importeTraslado));
+                    AcumulaTraslado(trasladados, linea, baseTraslado, importeTraslado);
                 }
                 // Después van los demás traslados, cuya base incluye el IEPS del mismo concepto.
                 foreach (var linea in spec.Impuestos.Where(x => !x.EsRetencion && x.Impuesto != "003"))
                 {
                     // Trace: with base 100.00 and IEPS at Tasa 0.08, ajusteIeps is 8.00, so IVA at
                     // Tasa 0.16 is computed on 108.00 and yields 17.28.
-                    var (baseLinea2, importe2) = CalculaTraslado(linea, baseLinea + ajusteIeps, spec.Cantidad);
-                    impuestos.Traslados.Add(NuevoTraslado(linea, baseLinea2, importe2));
-                    AcumulaTraslado(trasladados, linea, baseLinea2, importe2);
+                    var (baseTraslado, importeTraslado) = CalculaTraslado(linea, baseLinea + ajusteIeps, spec.Cantidad);
+                    impuestos.Traslados.Add(NuevoTraslado(linea, baseTraslado, importeTraslado));
+                    AcumulaTraslado(trasladados, linea, baseTraslado, importeTraslado);
                 }
                 foreach (var linea in spec.Impuestos.Where(x => x.EsRetencion))
                 {
@@ -107,8 +107,7 @@ public static class ConstructorComprobante
                         throw new InvalidOperationException("Las retenciones requieren tasa (no aplica Exento).");
                     }
                     // La retención de IVA (002) usa la base con IEPS; las demás, la base del concepto.
-                    var baseImpuesto = linea.Impuesto == "002" ? baseLinea + ajusteIeps : baseLinea;
-                    var baseRetencion = baseImpuesto;
+                    var baseRetencion = linea.Impuesto == "002" ? baseLinea + ajusteIeps : baseLinea;
                     // Rounded per concept, e.g. 1000.00 × 0.106667 = 106.667 becomes 106.67; the
                     // header later adds these rounded values.
                     var importeRetencion = Redondea(baseRetencion * linea.TasaOCuota.Value);
@@ -154,12 +153,12 @@ public static class ConstructorComprobante
 
             // Groups are sorted by tax code and then by rate, with a null (exempt) rate ordered
             // before any number, so the output does not depend on the order of the specs.
-            foreach (var ((impuesto, tipoFactor, tasa), (baseLinea, importe)) in
+            foreach (var ((impuesto, tipoFactor, tasa), (baseGrupo, importe)) in
                 trasladados.OrderBy(x => x.Key.Impuesto).ThenBy(x => x.Key.Tasa))
             {
                 cabecera.Traslados.Add(new ImpuestosTraslado
                 {
-                    Base = baseLinea,
+                    Base = baseGrupo,
                     Impuesto = impuesto,
                     TipoFactor = tipoFactor,
                     TasaOCuota = tasa,

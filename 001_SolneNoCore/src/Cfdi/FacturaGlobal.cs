@@ -56,17 +56,17 @@ public static class FacturaGlobal
         }
         // Meses must parse as an integer after padding; its allowed range depends on the
         // periodicity checked below.
-        if (!int.TryParse(meses, out var rangoMeses))
+        if (!int.TryParse(meses, out var claveMeses))
         {
             throw new InvalidOperationException($"Meses inválido '{meses}'.");
         }
-        // The pattern binds as rangoMeses is (< 13 or > 18), so with 05 only values 13 to 18 pass,
+        // The pattern binds as claveMeses is (< 13 or > 18), so with 05 only values 13 to 18 pass,
         // for example 14.
-        if (periodicidad == "05" && rangoMeses is < 13 or > 18)
+        if (periodicidad == "05" && claveMeses is < 13 or > 18)
         {
             throw new InvalidOperationException("Con periodicidad bimestral usa los meses 13 (ene-feb) a 18 (nov-dic).");
         }
-        if (periodicidad != "05" && rangoMeses is < 1 or > 12)
+        if (periodicidad != "05" && claveMeses is < 1 or > 12)
         {
             throw new InvalidOperationException($"Meses inválido '{meses}': con periodicidad {periodicidad} usa 01 a 12.");
         }

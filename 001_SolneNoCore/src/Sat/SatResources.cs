@@ -5,6 +5,7 @@
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Xsl;
+using SolneNo.Core.Cfdi;
 
 namespace SolneNo.Core.Sat;
 
@@ -29,8 +30,8 @@ public static class SatResources
         // file paths. Compile runs here, so a missing or invalid schema throws on the first read
         // of EsquemaCfdi40, and Lazy rethrows that same exception on every later read.
         var set = new XmlSchemaSet { XmlResolver = new XmlUrlResolver() };
-        set.Add("http://www.sat.gob.mx/cfd/4", Cfdv40XsdPath);
-        set.Add("http://www.sat.gob.mx/Pagos20", Pagos20XsdPath);
+        set.Add(CfdiConstantes.NamespaceCfdi, Cfdv40XsdPath);
+        set.Add(CfdiConstantes.NamespacePago20, Pagos20XsdPath);
         set.Compile();
         return set;
     });
