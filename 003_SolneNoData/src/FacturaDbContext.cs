@@ -40,7 +40,7 @@ public class FacturaDbContext : DbContext
     /// <summary>CuentaId con el que se sembraran los PorCuenta nuevos.</summary>
     public int CuentaActual => _alcance?.CuentaId ?? 1;
 
-    /// <summary>Usuario activo para marcar updated_by; "sistema" sin contexto.</summary>
+    /// <summary>Usuario activo para marcar CreadaPor, CanceladaPor y CobradaPor; "sistema" sin contexto.</summary>
     public string UsuarioActual => _alcance?.Usuario ?? "sistema";
 
     /// <summary>
@@ -87,7 +87,7 @@ public class FacturaDbContext : DbContext
     /// <summary>Movimientos de timbres prepagados (bolsa).</summary>
     public DbSet<MovimientoTimbres> MovimientosTimbres => Set<MovimientoTimbres>();
 
-    /// <summary>Perfiles CSF por ambiente (Sandbox/Producción).</summary>
+    /// <summary>Perfiles de timbrado por ambiente (Pruebas/Produccion).</summary>
     public DbSet<PerfilTimbrado> PerfilesTimbrado => Set<PerfilTimbrado>();
 
     /// <summary>
