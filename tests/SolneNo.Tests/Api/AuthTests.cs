@@ -1,5 +1,5 @@
 /*
- * Parte 1 del stand-in del web API, por el ApiClient del escritorio: inicio de sesión, registro y
+ * El stand-in del web API, por el ApiClient del escritorio: inicio de sesión, registro y
  * confirmación, recuperación, cambio de contraseña temporal, usuarios y cuentas.
  */
 using SolneNo.Desktop.Servicios;

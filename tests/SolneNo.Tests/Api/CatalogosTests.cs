@@ -1,5 +1,5 @@
 /*
- * Parte 3 del stand-in del web API, por el ApiClient del escritorio: catálogos SAT, clientes y
+ * El stand-in del web API, por el ApiClient del escritorio: catálogos SAT, clientes y
  * conceptos frecuentes.
  */
 using SolneNo.Desktop.Servicios;

@@ -1,5 +1,5 @@
 /*
- * Parte 3 del stand-in del web API, por el ApiClient del escritorio: emisión (IVA y retención,
+ * El stand-in del web API, por el ApiClient del escritorio: emisión (IVA y retención,
  * receptor extranjero, factura global), rechazo sin CSD o por esquema, historial con filtros,
  * XML y PDF, correo, estatus SAT, borrador de sustitución y sustitución (también de una global),
  * sin timbres y retimbrado.

@@ -1,5 +1,5 @@
 /*
- * Parte 4 del stand-in del web API, por el ApiClient del escritorio como lo llaman el historial,
+ * El stand-in del web API, por el ApiClient del escritorio como lo llaman el historial,
  * anticipos y prefacturas: cancelación, nota de crédito, complementos de pago, cobro, anticipos y
  * prefacturas, con los rechazos por saldo y estado.
  */
